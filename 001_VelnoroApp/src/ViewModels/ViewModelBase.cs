@@ -1,0 +1,10 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Velnoro.App.ViewModels;
+
+/// <summary>
+/// Base for each velnoro view model.
+/// </summary>
+public abstract class ViewModelBase : ObservableObject
+{
+}
