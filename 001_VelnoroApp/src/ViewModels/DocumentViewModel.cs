@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Velnoro.Core.Diffing;
 using Velnoro.Core.Search;
 using Velnoro.Core.Text;
-using Velnoro.Core.Tree;
 
 namespace Velnoro.App.ViewModels;
 

@@ -169,7 +169,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         var decoded = disk?.Text;
         // A missing file starts as "", which also feeds the line-ending and indentation guesses.
-        var doc = new DocumentViewModel(Guid.NewGuid(), decoded ?? "", path)
+        var doc = new DocumentViewModel(Guid.NewGuid(), decoded ?? "", path, null)
         {
             IsMissingOnDisk = !File.Exists(path),
             OpenSeq = _nextOpenSeq++,
@@ -431,7 +431,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var lost = !doc.IsTransient && (untitled ? doc.Document!.TextLength > 0 : doc.IsDirty);
         if (lost)
         {
-            var choice = await ConfirmCloseDialog.ShowAsync(doc.DisplayName, hasPath: !untitled);
+            var choice = await ConfirmCloseDialog.ShowAsync(doc.DisplayName, fileBacked: !untitled);
             if (choice == CloseChoice.Cancel)
                 return;
             if (choice == CloseChoice.Save)

@@ -216,8 +216,8 @@ public partial class MainWindowViewModel : ViewModelBase
 
     // ---- Find within file ---------------------------------------------
 
-    [RelayCommand] private void Find() => ActivePane?.RequestSearch(replaceMode: false);
-    [RelayCommand] private void Replace() => ActivePane?.RequestSearch(replaceMode: true);
+    [RelayCommand] private void Find() => ActivePane?.RequestSearch(replace: false);
+    [RelayCommand] private void Replace() => ActivePane?.RequestSearch(replace: true);
 
     [RelayCommand] private void AddNextOccurrence() => ActivePane?.RequestAddNextOccurrence();
 

@@ -100,49 +100,6 @@ public partial class MainWindowViewModel : ViewModelBase
         _statusClear.Start();
     }
 
-    [ObservableProperty]
-    public partial string FilterText { get; set; }
-
-    /// <summary>Gets the transient status-bar message.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasStatus))]
-    public partial string StatusMessage { get; set; }
-
-    [ObservableProperty]
-    public partial string SortColumn { get; set; }
-
-    [ObservableProperty]
-    public partial bool SortDescending { get; set; }
-
-    [ObservableProperty]
-    public partial bool DistractionFree { get; set; }
-
-    /// <summary>Gets whether the find panel is open.</summary>
-    [ObservableProperty]
-    public partial bool FindPanelOpen { get; set; }
-
-    /// <summary>Gets or sets the find pattern.</summary>
-    [ObservableProperty]
-    public partial string FindQuery { get; set; }
-
-    /// <summary>Gets or sets the replace-with text.</summary>
-    [ObservableProperty]
-    public partial string ReplaceWith { get; set; }
-
-    /// <summary>Gets or sets case-sensitive matching for the next find or replace.</summary>
-    [ObservableProperty]
-    public partial bool MatchCase { get; set; }
-
-    [ObservableProperty]
-    public partial string SearchSummary { get; set; }
-
-    /// <summary>Gets whether the bookmarks panel is open.</summary>
-    [ObservableProperty]
-    public partial bool BookmarksPanelOpen { get; set; }
-
-    [ObservableProperty]
-    public partial bool EncodingAtRisk { get; set; }
-
     partial void OnFilterTextChanged(string value)
         => RefreshFilter();
 

@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Platform;
-using Velnoro.App.Settings;
 
 namespace Velnoro.App.Views;
 

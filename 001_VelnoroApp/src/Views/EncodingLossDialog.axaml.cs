@@ -7,6 +7,9 @@ using Velnoro.App.Services;
 
 namespace Velnoro.App.Views;
 
+/// <summary>How a save that would lose characters resolves.</summary>
+public enum EncodingLossChoice { Cancel, SaveUtf8, SaveWithLoss }
+
 /// <summary>
 /// The one pre-save ask: some characters can't be written in the file's encoding.
 /// The answer is scoped to this save; nothing is remembered across files.

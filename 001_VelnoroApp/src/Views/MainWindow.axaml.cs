@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Velnoro.App.Editor;
 using Velnoro.App.ViewModels;
 
 namespace Velnoro.App.Views;

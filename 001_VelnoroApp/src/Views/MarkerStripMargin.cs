@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using AvaloniaEdit.Editing;
+using AvaloniaEdit.Rendering;
 
 namespace Velnoro.App.Views;
 /// <summary>
