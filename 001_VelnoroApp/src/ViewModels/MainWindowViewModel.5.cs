@@ -3,6 +3,7 @@ using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Velnoro.App.Services;
+using Velnoro.App.Views;
 using Velnoro.Core.Text;
 
 namespace Velnoro.App.ViewModels;

@@ -19,6 +19,11 @@ public partial class AboutDialog : UserControl, IInAppDialog {
     /// </summary>
     private readonly TaskCompletionSource _closed = new();
 
+    public AboutDialog() {
+        InitializeComponent();
+        VersionLine.Text = "Version " + VersionString();
+    }
+
     internal static string VersionString() => AppInfo.Version;
 
     // Third-party notices file next to the binary. Null where the file

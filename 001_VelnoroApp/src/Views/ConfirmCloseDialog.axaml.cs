@@ -22,6 +22,8 @@ public partial class ConfirmCloseDialog : UserControl, IInAppDialog
     /// </summary>
     private readonly TaskCompletionSource<CloseChoice> _result = new();
 
+    public ConfirmCloseDialog() => InitializeComponent();
+
     public static async Task<CloseChoice> ShowAsync(string documentName, bool fileBacked)
     {
         // With no main window nothing is shown and the close counts as cancelled, so the unsaved

@@ -19,6 +19,8 @@ public partial class CountDialog : UserControl, IInAppDialog
     /// </summary>
     private readonly TaskCompletionSource<int?> _result = new();
 
+    public CountDialog() => InitializeComponent();
+
     public static async Task<int?> ShowAsync(string what)
     {
         // With no main window nothing is shown and the answer is null, as if cancelled.

@@ -20,6 +20,14 @@ public partial class CurlDialog : UserControl, IInAppDialog
 	private readonly TaskCompletionSource<Outcome> _result = new();
 	private readonly System.Collections.Generic.List<(TextBox name, TextBox value)> _headerRows = new();
 
+	public CurlDialog()
+	{
+		InitializeComponent();
+		// The header list starts with one empty row; the preview starts with the bare command.
+		AddHeaderRow();
+		UpdatePreview();
+	}
+
 	/// <summary>
 	/// With no radio button checked, the method falls back to GET.
 	/// </summary>

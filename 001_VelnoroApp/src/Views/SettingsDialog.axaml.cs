@@ -28,6 +28,8 @@ public partial class SettingsDialog : UserControl, IInAppDialog
     // clicks).
     private bool _loadingDf;
 
+    public SettingsDialog() => InitializeComponent();
+
     // Nothing auto-selects a nav item without user input, so the first row is selected
     // and focused here, letting keyboard navigation start straight away.
     private void OnDialogAttachedToVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
