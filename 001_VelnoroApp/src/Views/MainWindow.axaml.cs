@@ -42,9 +42,9 @@ public partial class MainWindow : Window
         };
         DragStrip.DoubleTapped += (_, _) => ToggleMaximize();
 
-        // The focus navigation handler takes Tab (Ctrl held or not) before bubbling handlers see
-        // it, so the tab cycle listens on the tunnel.
-        AddHandler(KeyDownEvent, OnTabCycleKeyDown, RoutingStrategies.Tunnel);
+        // The focus navigation handler takes Tab (Ctrl held or not) and the editor's search panel
+        // takes Escape before bubbling handlers see them, so these two listen on the tunnel.
+        AddHandler(KeyDownEvent, OnWindowPreviewKeyDown, RoutingStrategies.Tunnel);
 
         InstallRail();
         InstallFileDrop();
@@ -76,6 +76,9 @@ public partial class MainWindow : Window
                     break;
                 case nameof(MainWindowViewModel.ActiveDocument):
                     WatchActiveDocument(vm.ActiveDocument);
+                    // A refilled rail dropped its selection, and the binding still holds the
+                    // unchanged value, so it would not select the row again.
+                    FileList.SelectedItem ??= vm.ActiveDocument;
                     break;
                 case nameof(MainWindowViewModel.ToolAreaAtBottom):
                     PlaceToolArea();
@@ -232,30 +235,32 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>Escape cancels the topmost dialog (after the dialog had its own say).</summary>
     private void OnWindowKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Escape) return;
-        if (TopDialog is { } dialog)
-        {
-            dialog.Cancel();
-            e.Handled = true;
-        }
-        else if (_vm is { DistractionFree: true } vm)
-        {
-            vm.ExitDistractionFreeCommand.Execute(null);
-            e.Handled = true;
-        }
+        if (e.Key != Key.Escape || TopDialog is not { } dialog) return;
+        dialog.Cancel();
+        e.Handled = true;
     }
 
-    /// <summary>Ctrl+Tab / Ctrl+Shift+Tab walk the active pane's tabs by recency.</summary>
-    private void OnTabCycleKeyDown(object? sender, KeyEventArgs e)
+    /// <summary>Ctrl+Tab / Ctrl+Shift+Tab walk the active pane's tabs by recency; Escape leaves
+    /// distraction-free.</summary>
+    private void OnWindowPreviewKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Tab || !e.KeyModifiers.HasFlag(KeyModifiers.Control) || _vm is null) return;
-        if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
-            _vm.PreviousDocumentCommand.Execute(null);
-        else
-            _vm.NextDocumentCommand.Execute(null);
-        e.Handled = true;
+        if (_vm is null) return;
+        if (e.Key == Key.Tab && e.KeyModifiers.HasFlag(KeyModifiers.Control))
+        {
+            if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
+                _vm.PreviousDocumentCommand.Execute(null);
+            else
+                _vm.NextDocumentCommand.Execute(null);
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Escape && _vm.DistractionFree && TopDialog is null)
+        {
+            _vm.ExitDistractionFreeCommand.Execute(null);
+            e.Handled = true;
+        }
     }
 
     /// <summary>Letting go of Ctrl ends the tab-cycle run.</summary>
