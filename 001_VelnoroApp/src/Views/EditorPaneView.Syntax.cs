@@ -1,3 +1,6 @@
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Styling;
 using AvaloniaEdit.Folding;
 using AvaloniaEdit.Highlighting;
 using Velnoro.App.ViewModels;
@@ -52,13 +55,34 @@ public partial class EditorPaneView
         };
     }
 
+    /// <summary>
+    /// AvaloniaEdit's definitions are drawn for a light page (black punctuation, dark magenta keys).
+    /// On a dark theme each colour's lightness is mirrored, hue kept, so the text stays readable. The
+    /// colours are shared by every editor, so their light originals are kept to switch back.
+    /// </summary>
+    private static readonly Dictionary<HighlightingColor, HighlightingBrush?> LightColours = new();
+
+    private static IHighlightingDefinition? FitToTheme(IHighlightingDefinition? definition)
+    {
+        bool dark = Application.Current?.ActualThemeVariant == ThemeVariant.Dark;
+        foreach (var colour in definition?.NamedHighlightingColors ?? [])
+        {
+            if (!LightColours.TryGetValue(colour, out var light))
+                LightColours[colour] = light = colour.Foreground;
+            colour.Foreground = dark && light?.GetColor(null) is { } c ? new SimpleHighlightingBrush(Mirror(c.ToHsl())) : light;
+        }
+        return definition;
+    }
+
+    private static Color Mirror(HslColor c) => HslColor.FromHsl(c.H, c.S, Math.Max(c.L, 1 - c.L)).ToRgb();
+
     private static bool Braced(DocumentViewModel doc) =>
         doc.SyntaxOverride is { } id ? BraceIds.Contains(id) : BraceExtensions.Contains(doc.Extension);
 
     private void ApplySyntax()
     {
         var doc = _shown;
-        Editor.SyntaxHighlighting = doc is null ? null : Definition(doc);
+        Editor.SyntaxHighlighting = doc is null ? null : FitToTheme(Definition(doc));
         if (doc is not null && Braced(doc))
             _folding ??= FoldingManager.Install(Editor.TextArea);
         else
