@@ -809,7 +809,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var text = d.GetText(line.Offset, line.Length);
         // The copy is inserted at the end of the caret line, so it becomes the line below and the
         // caret line's text is untouched.
-        d.Insert(line.EndOffset, Environment.NewLine + text);
+        d.Insert(line.EndOffset, (doc.EolName == "CRLF" ? "\r\n" : "\n") + text);
     }
 
     [RelayCommand]

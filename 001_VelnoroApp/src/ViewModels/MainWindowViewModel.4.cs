@@ -120,7 +120,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // Each element calls OneInsert again, so every GUID is fresh. If count is 0, the Join is
         // empty and only a single newline is inserted.
         var lines = Enumerable.Range(0, count.Value).Select(_ => OneInsert(kind));
-        InsertAtCaret(string.Join(Environment.NewLine, lines) + Environment.NewLine);
+        string newline = ActiveDocument?.EolName == "CRLF" ? "\r\n" : "\n";
+        InsertAtCaret(string.Join(newline, lines) + newline);
     }
 
     /// <summary>

@@ -136,7 +136,7 @@ public partial class EditorPaneView
             case "cut": Editor.Cut(); break;
             case "copy": Editor.Copy(); break;
             case "paste": Editor.Paste(); break;
-            case "selectall": Editor.SelectAll(); break;
+            case "selectall": Editor.Select(0, Editor.Document.TextLength); break;
             case "copyall": await SetClipboard(Editor.Document.Text); break;
             case "copypath":
                 if (_shown?.FilePath is { } path)

@@ -204,10 +204,12 @@ public partial class MainWindow : Window
     // ------------------------------------------------------------------- keys --
 
     /// <summary>Each Keymap definition bound to the view model's command of the same name, with
-    /// the user's gesture. Rebuilt whenever the settings change.</summary>
+    /// the user's gesture. Rebuilt whenever the settings change; none while a dialog is up, so
+    /// its keys (a shortcut being recorded, say) reach the dialog instead of a command behind it.</summary>
     private void RebindKeys()
     {
         KeyBindings.Clear();
+        if (ModalLayer.IsVisible) return;
         foreach (var def in Keymap.Definitions)
         {
             var gesture = Keymap.EffectiveGesture(App.Settings.Current, def.Id);
@@ -289,6 +291,7 @@ public partial class MainWindow : Window
         frame.Bind(Border.BorderBrushProperty, frame.GetResourceObservable("DoomBorderBrush"));
         ModalLayer.Children.Add(frame);
         ModalLayer.IsVisible = true;
+        KeyBindings.Clear();
     }
 
     /// <summary>Removes the topmost dialog; the layer hides with the last one.</summary>
@@ -297,8 +300,9 @@ public partial class MainWindow : Window
         ModalLayer.Children.RemoveAt(ModalLayer.Children.Count - 1);
         // The dim border is always the first child.
         ModalLayer.IsVisible = ModalLayer.Children.Count > 1;
-        if (!ModalLayer.IsVisible)
-            _vm?.FocusEditor();
+        if (ModalLayer.IsVisible) return;
+        RebindKeys();
+        _vm?.FocusEditor();
     }
 
     private IInAppDialog? TopDialog =>
