@@ -83,7 +83,7 @@ public class JobsATests
             PaneCount = 1, NextUntitled = 4, DocsByPane = [[draftId]], ActiveByPane = [draftId],
             Documents = [new SessionDocument { Id = draftId, UntitledName = "new 3", IsDirty = true, CaretOffset = 7, Bookmarks = [2] }],
         });
-        var argument = JobsAKit.NewFile("argument.txt", "from the command line");
+        var argument = UiKit.NewFile("argument.txt", "from the command line");
 
         AppPaths.EnsureCreated();
         var settingsBefore = File.Exists(AppPaths.SettingsFile) ? File.ReadAllText(AppPaths.SettingsFile) : null;
@@ -96,7 +96,7 @@ public class JobsATests
 
             Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);
             Assert.Equal(Color.Parse("#FBF6EA"), ((ISolidColorBrush)Application.Current.Resources["DoomBgBrush"]!).Color);
-            Assert.False(JobsAKit.Editor(window, vm).WordWrap);
+            Assert.False(UiKit.Editor(window, vm).WordWrap);
 
             var draft = vm.Documents[0];
             Assert.Equal(("new 3", "draft\nsecond line", true, 7), (draft.DisplayName, draft.Document.Text, draft.IsDirty, draft.CaretOffset));
@@ -122,7 +122,7 @@ public class JobsATests
         vm.NewDocumentCommand.Execute(null);
         Assert.Equal("new 2", vm.ActiveDocument!.DisplayName);
 
-        var a = JobsAKit.NewFile("a.txt", "alpha");
+        var a = UiKit.NewFile("a.txt", "alpha");
         var b = Path.Combine(Path.GetDirectoryName(a)!, "b.txt");
         File.WriteAllText(b, "beta");
         vm.OpenPath(a);
@@ -157,29 +157,29 @@ public class JobsATests
         draft.Document.Text = "words nowhere on disk";
 
         var closing = vm.CloseActiveDocumentCommand.ExecuteAsync(null);
-        var dialog = JobsAKit.Dialog<ConfirmCloseDialog>(window);
+        var dialog = UiKit.Dialog<ConfirmCloseDialog>(window);
         Assert.Contains("exists nowhere on disk", dialog.Message.Text);
-        JobsAKit.Click(dialog, "Cancel");
+        UiKit.Click(dialog, "Cancel");
         await closing;
         Assert.Contains(draft, vm.Documents);
 
         // Save on an untitled document goes to Save As; the picker gives no path here, so it stays.
         closing = vm.CloseActiveDocumentCommand.ExecuteAsync(null);
-        JobsAKit.Click(JobsAKit.Dialog<ConfirmCloseDialog>(window), "Save…");
+        UiKit.Click(UiKit.Dialog<ConfirmCloseDialog>(window), "Save…");
         await closing;
         Assert.Contains(draft, vm.Documents);
 
         closing = vm.CloseActiveDocumentCommand.ExecuteAsync(null);
-        JobsAKit.Click(JobsAKit.Dialog<ConfirmCloseDialog>(window), "Discard");
+        UiKit.Click(UiKit.Dialog<ConfirmCloseDialog>(window), "Discard");
         await closing;
         Assert.Equal(["new 2"], vm.Documents.Select(d => d.DisplayName));
 
-        var path = JobsAKit.NewFile("kept.txt", "v1");
+        var path = UiKit.NewFile("kept.txt", "v1");
         vm.OpenPath(path);
         var doc = vm.ActiveDocument!;
         doc.Document.Text = "v2";
         closing = vm.CloseActiveDocumentCommand.ExecuteAsync(null);
-        JobsAKit.Click(JobsAKit.Dialog<ConfirmCloseDialog>(window), "Save…");
+        UiKit.Click(UiKit.Dialog<ConfirmCloseDialog>(window), "Save…");
         await closing;
         Assert.Equal("v2", File.ReadAllText(path));
         Assert.DoesNotContain(doc, vm.Documents);
@@ -193,11 +193,11 @@ public class JobsATests
         var sessionDir = AppHarness.NewDir();
         var (window, vm) = AppHarness.Open(sessionDir);
         var draft = vm.ActiveDocument!;
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         draft.Document.Text = "one\ntwo\nthree";
         editor.CaretOffset = 5;
         vm.ToggleBookmarkCommand.Execute(null);
-        vm.OpenPath(JobsAKit.NewFile("side.txt", "side"));
+        vm.OpenPath(UiKit.NewFile("side.txt", "side"));
         vm.SplitRightCommand.Execute(null);
         vm.Panes[0].WidthShare = 2;
         vm.NotePaneLayoutChanged();
@@ -224,23 +224,23 @@ public class JobsATests
     public void J7_RecentFilesReopenDropAStaleEntryAndClear()
     {
         var (window, vm) = AppHarness.Open();
-        var a = JobsAKit.NewFile("a.txt", "a");
-        var b = JobsAKit.NewFile("b.txt", "b");
+        var a = UiKit.NewFile("a.txt", "a");
+        var b = UiKit.NewFile("b.txt", "b");
         vm.OpenPath(a);
         vm.OpenPath(b);
         Assert.Equal([b, a], vm.RecentFiles);
         vm.CloseDocumentCommand.Execute(vm.Documents.Single(d => d.FilePath == a));
 
-        JobsAKit.RecentItem(window, a).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        UiKit.RecentItem(window, a).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal(a, vm.ActiveDocument!.FilePath);
         Assert.Equal([a, b], vm.RecentFiles);
 
         File.Delete(b);
-        JobsAKit.RecentItem(window, b).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        UiKit.RecentItem(window, b).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal([a], vm.RecentFiles);
         Assert.Equal("File no longer exists: b.txt", vm.StatusMessage);
 
-        JobsAKit.RecentItem(window, "Clear Recent").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        UiKit.RecentItem(window, "Clear Recent").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Empty(vm.RecentFiles);
         window.Close();
     }
@@ -250,7 +250,7 @@ public class JobsATests
     {
         var (window, vm) = AppHarness.Open();
         foreach (var name in new[] { "b.txt", "a.txt", "c.txt" })
-            vm.OpenPath(JobsAKit.NewFile(name, name));
+            vm.OpenPath(UiKit.NewFile(name, name));
         string[] Names(IEnumerable<DocumentViewModel> docs) => docs.Select(d => d.DisplayName).ToArray();
 
         vm.ToggleTableModeCommand.Execute(null);
@@ -271,7 +271,7 @@ public class JobsATests
 
         AppHarness.Settle();
         var rows = window.FileList.GetVisualDescendants().OfType<ListBoxItem>().ToList();
-        JobsAKit.Drop(rows.Single(r => r.DataContext is DocumentViewModel { DisplayName: "c.txt" }),
+        UiKit.Drop(rows.Single(r => r.DataContext is DocumentViewModel { DisplayName: "c.txt" }),
             vm.Documents.Single(d => d.DisplayName == "a.txt"));
         Assert.Equal(["new 1", "a.txt", "c.txt", "b.txt"], Names(vm.Documents));
 
@@ -321,16 +321,16 @@ public class JobsATests
     [AvaloniaFact]
     public async Task J10_UndoRedoAndTheClipboardCommandsWorkInTheActiveEditor()
     {
-        var path = JobsAKit.NewFile("clip.txt", "hello world");
+        var path = UiKit.NewFile("clip.txt", "hello world");
         var (window, vm) = AppHarness.Open(null, path);
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         window.FilterBox.Focus(); // where a click on the toolbar or menu leaves the focus
 
         vm.SelectAllCommand.Execute(null);
         Assert.Equal("hello world", editor.SelectedText);
         editor.Select(0, 6);
         vm.CopyCommand.Execute(null);
-        Assert.Equal("hello ", await JobsAKit.ClipboardText(window));
+        Assert.Equal("hello ", await UiKit.ClipboardText(window));
         vm.CutCommand.Execute(null);
         Assert.Equal("world", editor.Text);
         editor.CaretOffset = 5;
@@ -343,10 +343,10 @@ public class JobsATests
         vm.RedoCommand.Execute(null);
         Assert.Equal("worldhello ", editor.Text);
 
-        JobsAKit.MenuClick(editor.ContextMenu!.Items, "Copy All");
-        Assert.Equal("worldhello ", await JobsAKit.ClipboardText(window));
-        JobsAKit.MenuClick(editor.ContextMenu!.Items, "Copy Path");
-        Assert.Equal(path, await JobsAKit.ClipboardText(window));
+        UiKit.MenuClick(editor.ContextMenu!.Items, "Copy All");
+        Assert.Equal("worldhello ", await UiKit.ClipboardText(window));
+        UiKit.MenuClick(editor.ContextMenu!.Items, "Copy Path");
+        Assert.Equal(path, await UiKit.ClipboardText(window));
         window.Close();
     }
 
@@ -355,7 +355,7 @@ public class JobsATests
     {
         var (window, vm) = AppHarness.Open();
         var text = vm.ActiveDocument!.Document;
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
 
         text.Text = "one\ntwo\nthree";
         editor.CaretOffset = 5;
@@ -395,7 +395,7 @@ public class JobsATests
     public void J12_SelectionTransformsChangeTheSelectionAndKeepItSelected()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         editor.Document.Text = "say hello WORLD";
         editor.Select(4, 11);
         (Action Run, string After)[] steps =
@@ -437,7 +437,7 @@ public class JobsATests
 
         text.Text = "";
         var inserting = vm.InsertManyCommand.ExecuteAsync("guid-n");
-        var dialog = JobsAKit.Dialog<CountDialog>(window);
+        var dialog = UiKit.Dialog<CountDialog>(window);
         Assert.Equal("How many GUIDs? (1–1000)", dialog.Prompt.Text);
         dialog.Input.Text = "3";
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
@@ -452,9 +452,9 @@ public class JobsATests
     [AvaloniaFact]
     public void J14_IndentationIsDetectedSetAndConverted()
     {
-        var path = JobsAKit.NewFile("tabbed.c", "int f()\n{\n\tif (x)\n\t\ty();\n}\n");
+        var path = UiKit.NewFile("tabbed.c", "int f()\n{\n\tif (x)\n\t\ty();\n}\n");
         var (window, vm) = AppHarness.Open(null, path);
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         Assert.Equal("Tabs", vm.IndentLabel);
         Assert.False(editor.Options.ConvertTabsToSpaces);
 
@@ -477,7 +477,7 @@ public class JobsATests
     public void J15_SmartSelectionMultiEditAndHighlights()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         editor.Document.Text = "call(alpha, beta) alpha";
 
         editor.Select(7, 0);
@@ -519,9 +519,9 @@ public class JobsATests
     [AvaloniaFact]
     public void J16_FoldAllFoldsAllButALoneRootAndUnfoldAllOpensEverything()
     {
-        var path = JobsAKit.NewFile("fold.cs", "namespace N\n{\n    class A\n    {\n        void F()\n        {\n        }\n    }\n}\n");
+        var path = UiKit.NewFile("fold.cs", "namespace N\n{\n    class A\n    {\n        void F()\n        {\n        }\n    }\n}\n");
         var (window, vm) = AppHarness.Open(null, path);
-        var folding = (FoldingManager)JobsAKit.Editor(window, vm).TextArea.TextView.GetService(typeof(FoldingManager))!;
+        var folding = (FoldingManager)UiKit.Editor(window, vm).TextArea.TextView.GetService(typeof(FoldingManager))!;
         Assert.Equal(3, folding.AllFoldings.Count());
 
         vm.FoldAllCommand.Execute(null);
@@ -535,7 +535,7 @@ public class JobsATests
     public async Task J17_FindAndReplaceOpenTheSearchPanelAndGoToLineMovesTheCaret()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         editor.Document.Text = "alpha\nbeta\ngamma\nbeta";
         editor.Select(6, 4);
 
@@ -548,7 +548,7 @@ public class JobsATests
         Assert.True(panel.IsReplaceMode);
 
         var going = vm.GoToLineCommand.ExecuteAsync(null);
-        var dialog = JobsAKit.Dialog<GoToLineDialog>(window);
+        var dialog = UiKit.Dialog<GoToLineDialog>(window);
         Assert.Equal("Go to line (1–4)", dialog.Prompt.Text);
         dialog.Input.Text = " 3 ";
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
@@ -563,8 +563,8 @@ public class JobsATests
     {
         var (window, vm) = AppHarness.Open();
         vm.ActiveDocument!.Document.Text = "a cat\nno dog";
-        vm.OpenPath(JobsAKit.NewFile("pets.txt", "Cat and cat"));
-        vm.OpenPath(JobsAKit.NewFile("none.txt", "nothing"));
+        vm.OpenPath(UiKit.NewFile("pets.txt", "Cat and cat"));
+        vm.OpenPath(UiKit.NewFile("none.txt", "nothing"));
 
         vm.FindQuery = "cat";
         vm.FindAllCommand.Execute(null);
@@ -573,7 +573,7 @@ public class JobsATests
 
         var hit = vm.SearchResults[2];
         vm.OpenHitCommand.Execute(hit);
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         Assert.Equal("pets.txt", vm.ActiveDocument!.DisplayName);
         Assert.Equal((8, 3), (editor.SelectionStart, editor.SelectionLength));
 
@@ -585,69 +585,4 @@ public class JobsATests
         Assert.Equal("0 hits in 0 of 3 open files", vm.SearchSummary);
         window.Close();
     }
-}
-
-/// <summary>Small lookups the JobsA/RulesA tests share.</summary>
-internal static class JobsAKit
-{
-    public static string NewFile(string name, string text)
-    {
-        var path = Path.Combine(AppHarness.NewDir(), name);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
-    public static EditorPaneView PaneView(MainWindow window, PaneViewModel pane) =>
-        window.GetVisualDescendants().OfType<EditorPaneView>().Single(v => v.DataContext == pane);
-
-    public static AvaloniaEdit.TextEditor Editor(MainWindow window, MainWindowViewModel vm) =>
-        PaneView(window, vm.ActivePane!).Editor;
-
-    /// <summary>The one in-app dialog of this type the window is showing.</summary>
-    public static T Dialog<T>(MainWindow window) where T : Control
-    {
-        AppHarness.Settle();
-        return window.GetVisualDescendants().OfType<T>().Single();
-    }
-
-    public static void Click(Control root, string content)
-    {
-        root.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == content)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        AppHarness.Settle();
-    }
-
-    public static void MenuClick(IEnumerable<object?> items, string header)
-    {
-        items.OfType<MenuItem>().Single(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        AppHarness.Settle();
-    }
-
-    /// <summary>The File menu's Recent entry for a path (or a plain header), built as the menu opens.</summary>
-    public static MenuItem RecentItem(MainWindow window, string header)
-    {
-        window.FileMenu.IsSubMenuOpen = true;
-        AppHarness.Settle();
-        var item = window.RecentMenu.Items.OfType<MenuItem>()
-            .Single(i => (i.Header as TextBlock)?.Text == header || i.Header as string == header);
-        window.FileMenu.IsSubMenuOpen = false;
-        return item;
-    }
-
-    public static async Task<string?> ClipboardText(MainWindow window)
-    {
-        AppHarness.Settle();
-        return await window.Clipboard!.GetTextAsync();
-    }
-
-#pragma warning disable CS0618 // DragBroker still speaks DataObject
-    /// <summary>Drops a document on a target the way DragBroker's drag delivers it.</summary>
-    public static void Drop(Interactive target, DocumentViewModel doc)
-    {
-        var data = new DataObject();
-        data.Set(DragBroker.Format, doc.Id.ToString());
-        target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, target, default, KeyModifiers.None));
-        AppHarness.Settle();
-    }
-#pragma warning restore CS0618
 }

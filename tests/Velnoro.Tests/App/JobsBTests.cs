@@ -16,6 +16,7 @@ using Velnoro.Core.Diffing;
 using Velnoro.Core.Formatting;
 using Velnoro.Core.Text;
 using VApp = Velnoro.App.App;
+using static Velnoro.Tests.App.UiKit;
 
 namespace Velnoro.Tests.App;
 
@@ -35,30 +36,6 @@ public class JobsBTests
 
     internal static EditorPaneView PaneView(MainWindow window) =>
         window.GetVisualDescendants().OfType<EditorPaneView>().First();
-
-    internal static T Dialog<T>(MainWindow window) where T : Control
-    {
-        AppHarness.Settle();
-        return window.GetVisualDescendants().OfType<T>().Single();
-    }
-
-    internal static void Click(Control root, string content)
-    {
-        var button = root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
-        Click(button);
-    }
-
-    internal static void Click(Button button)
-    {
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        AppHarness.Settle();
-    }
-
-    internal static void Click(MenuItem item)
-    {
-        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        AppHarness.Settle();
-    }
 
     internal static MenuItem MenuItemOf(IEnumerable<object> items, string header) =>
         items.OfType<MenuItem>().First(i => i.Header as string == header);

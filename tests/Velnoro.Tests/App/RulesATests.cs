@@ -116,8 +116,8 @@ public class RulesATests
             PaneCount = 1,
             Documents =
             [
-                Doc(JobsAKit.NewFile("clean.txt", "changed since"), false, "stale buffer"),
-                Doc(JobsAKit.NewFile("dirty.txt", "on disk"), true, "unsaved edit"),
+                Doc(UiKit.NewFile("clean.txt", "changed since"), false, "stale buffer"),
+                Doc(UiKit.NewFile("dirty.txt", "on disk"), true, "unsaved edit"),
                 Doc(Path.Combine(AppHarness.NewDir(), "gone.txt"), true, "only copy"),
             ],
         });
@@ -154,24 +154,24 @@ public class RulesATests
     {
         var (window, vm) = AppHarness.Open();
         var docs = new[] { "a.txt", "b.txt", "c.txt", "d.txt", "e.txt" }
-            .Select(n => { vm.OpenPath(JobsAKit.NewFile(n, n)); return vm.ActiveDocument!; }).ToArray();
+            .Select(n => { vm.OpenPath(UiKit.NewFile(n, n)); return vm.ActiveDocument!; }).ToArray();
         var pane = vm.ActivePane!;
         string[] Open() => vm.Documents.Select(d => d.DisplayName).ToArray();
         IEnumerable<object?> Menu(DocumentViewModel doc, params DocumentViewModel[] selection) =>
             DocumentMenu.Build(vm, pane, doc, window, selection).Items;
 
-        JobsAKit.MenuClick(Menu(docs[2]), "Pin");
+        UiKit.MenuClick(Menu(docs[2]), "Pin");
         Assert.Equal("c.txt", vm.FilteredDocuments[0].DisplayName);
 
         Assert.Contains(Menu(docs[3], docs[0], docs[1]).OfType<MenuItem>(), i => i.Header as string == "Close Others");
-        JobsAKit.MenuClick(Menu(docs[0], docs[0], docs[1]), "Close 2 Selected");
+        UiKit.MenuClick(Menu(docs[0], docs[0], docs[1]), "Close 2 Selected");
         Assert.Equal(["new 1", "c.txt", "d.txt", "e.txt"], Open());
 
-        JobsAKit.MenuClick(Menu(docs[3]), "Close All but Pinned");
+        UiKit.MenuClick(Menu(docs[3]), "Close All but Pinned");
         Assert.Equal(["c.txt"], Open());
 
         vm.OpenPath(docs[4].FilePath!);
-        JobsAKit.MenuClick(Menu(vm.ActiveDocument!), "Close Others");
+        UiKit.MenuClick(Menu(vm.ActiveDocument!), "Close Others");
         Assert.Equal(["e.txt"], Open());
         window.Close();
     }
@@ -180,10 +180,10 @@ public class RulesATests
     public void TheRailFilterTakesADateFirstThenAWildcardThenAPartOfTheName()
     {
         var (window, vm) = AppHarness.Open();
-        var old = JobsAKit.NewFile("old today.md", "old");
+        var old = UiKit.NewFile("old today.md", "old");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-10));
         vm.OpenPath(old);
-        vm.OpenPath(JobsAKit.NewFile("fresh.txt", "fresh"));
+        vm.OpenPath(UiKit.NewFile("fresh.txt", "fresh"));
         string[] Shown(string filter)
         {
             vm.FilterText = filter;
@@ -211,19 +211,19 @@ public class RulesATests
         AppHarness.Settle();
         List<DocumentViewModel>[] Layout() => vm.Panes.Select(p => p.Documents.ToList()).ToArray();
         Border Tab(PaneViewModel pane, DocumentViewModel doc) =>
-            JobsAKit.PaneView(window, pane).Tabs.GetVisualDescendants().OfType<Border>().Single(t => t.Classes.Contains("tab") && t.DataContext == doc);
+            UiKit.PaneView(window, pane).Tabs.GetVisualDescendants().OfType<Border>().Single(t => t.Classes.Contains("tab") && t.DataContext == doc);
 
-        JobsAKit.Drop(JobsAKit.PaneView(window, vm.Panes[1]).Editor, a);
+        UiKit.Drop(UiKit.PaneView(window, vm.Panes[1]).Editor, a);
         Assert.Equal([[b], [c, a]], Layout());
 
-        JobsAKit.Drop(Tab(vm.Panes[1], c), b);
+        UiKit.Drop(Tab(vm.Panes[1], c), b);
         Assert.Equal([[b, c, a]], Layout());
 
-        JobsAKit.Drop(Tab(vm.Panes[0], b), a);
+        UiKit.Drop(Tab(vm.Panes[0], b), a);
         Assert.Equal([[a, b, c]], Layout());
 
         vm.Panes[0].WidthShare = 3;
-        JobsAKit.Drop(JobsAKit.PaneView(window, vm.Panes[0]).DropZone, c);
+        UiKit.Drop(UiKit.PaneView(window, vm.Panes[0]).DropZone, c);
         Assert.Equal([[a, b], [c]], Layout());
         var columns = ((Grid)window.GetVisualDescendants().OfType<PaneHost>().Single().Content!).ColumnDefinitions;
         Assert.Equal([3.0, 1.0], columns.Where(d => d.Width.IsStar).Select(d => d.Width.Value));
@@ -254,7 +254,7 @@ public class RulesATests
     public void ALineTransformTakesOnlyTheSelectedLinesAsOneUndoStep()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         editor.Document.Text = "d\nc\nb\na";
         editor.Select(2, 4); // "c\nb\n": ends at the start of the last line, which stays out
 
@@ -269,7 +269,7 @@ public class RulesATests
     [AvaloniaFact]
     public async Task InsertedLineBreaksFollowTheDocumentsOwnLineEnding()
     {
-        var (window, vm) = AppHarness.Open(null, JobsAKit.NewFile("crlf.txt", "a\r\nb"));
+        var (window, vm) = AppHarness.Open(null, UiKit.NewFile("crlf.txt", "a\r\nb"));
         var text = vm.ActiveDocument!.Document;
         Assert.Equal("CRLF", vm.EolLabel);
         vm.DuplicateLineCommand.Execute(null);
@@ -277,7 +277,7 @@ public class RulesATests
 
         text.Text = "";
         var inserting = vm.InsertManyCommand.ExecuteAsync("unix");
-        JobsAKit.Dialog<CountDialog>(window).Input.Text = "2";
+        UiKit.Dialog<CountDialog>(window).Input.Text = "2";
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         await inserting;
         Assert.Matches(@"^\d+\r\n\d+\r\n$", text.Text);
@@ -288,7 +288,7 @@ public class RulesATests
     public void TransformsNeedASelectionAndInvalidBase64IsReportedNotApplied()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         editor.Document.Text = "not base64!";
         editor.Select(3, 0);
         vm.UppercaseSelectionCommand.Execute(null);
@@ -310,7 +310,7 @@ public class RulesATests
         {
             text.Text = "";
             var inserting = vm.InsertManyCommand.ExecuteAsync("guid");
-            JobsAKit.Dialog<CountDialog>(window).Input.Text = answer ?? "3";
+            UiKit.Dialog<CountDialog>(window).Input.Text = answer ?? "3";
             if (answer is null)
                 window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             else
@@ -325,12 +325,12 @@ public class RulesATests
     public async Task GoToLineClampsTheNumberAndIgnoresTextOrEscape()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = JobsAKit.Editor(window, vm);
+        var editor = UiKit.Editor(window, vm);
         editor.Document.Text = "1\n2\n3";
         foreach (var (answer, line) in new[] { ("99", 3), ("-4", 1), ("3x", 1), (null, 1) })
         {
             var going = vm.GoToLineCommand.ExecuteAsync(null);
-            JobsAKit.Dialog<GoToLineDialog>(window).Input.Text = answer ?? "2";
+            UiKit.Dialog<GoToLineDialog>(window).Input.Text = answer ?? "2";
             if (answer is null)
                 window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             else

@@ -4,6 +4,7 @@ using Avalonia.VisualTree;
 using Velnoro.App.Services;
 using Velnoro.App.Views;
 using static Velnoro.Tests.App.JobsBTests;
+using static Velnoro.Tests.App.UiKit;
 
 namespace Velnoro.Tests.App;
 
