@@ -23,7 +23,7 @@ public static class DesktopIntegration
                 "Type=Application",
                 "Name=" + AppInfo.DisplayName,
                 "Comment=Text editor",
-                $"Exec=\"{exe}\" %F",
+                $"Exec={Command(exe)} %F",
                 "Icon=" + AppInfo.Name,
                 "Terminal=false",
                 "Categories=Utility;TextEditor;",
@@ -40,4 +40,10 @@ public static class DesktopIntegration
             // A read-only home or odd permissions only cost the launcher entry.
         }
     }
+
+    /// <summary>The quoted program; run by the dotnet host, the host and then this app's assembly.</summary>
+    private static string Command(string exe) =>
+        Path.GetFileNameWithoutExtension(exe) == "dotnet"
+            ? $"\"{exe}\" \"{typeof(DesktopIntegration).Assembly.Location}\""
+            : $"\"{exe}\"";
 }

@@ -40,7 +40,8 @@ public partial class EditorPaneView
         if (selected.Length > 0 && !selected.Contains('\n'))
             panel.SearchPattern = selected;
         panel.Open();
-        panel.Reactivate();
+        // Posted: on the first open the panel's template, and so its box, is not applied yet.
+        Avalonia.Threading.Dispatcher.UIThread.Post(panel.Reactivate, Avalonia.Threading.DispatcherPriority.Loaded);
     }
 
     /// <summary>Replaces each selected range by its transform, all as one undo step.</summary>

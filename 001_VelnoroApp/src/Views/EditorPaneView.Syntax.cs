@@ -15,19 +15,6 @@ public partial class EditorPaneView
     private static readonly Dictionary<string, string> DefinitionNames = new()
     {
         ["csharp"] = "C#",
-        ["c"] = "C++",
-        ["cpp"] = "C++",
-        ["java"] = "Java",
-        ["javascript"] = "JavaScript",
-        ["html"] = "HTML",
-        ["css"] = "CSS",
-        ["python"] = "Python",
-        ["php"] = "PHP",
-        ["sql"] = "TSQL",
-        ["powershell"] = "PowerShell",
-        ["vb"] = "VB",
-        ["tex"] = "TeX",
-        ["diff"] = "Patch",
         ["xml"] = "XML",
         ["markdown"] = "MarkDown",
         ["json"] = "Json",
@@ -35,10 +22,10 @@ public partial class EditorPaneView
 
     /// <summary>The C#/C/D/JS/JSON family, whose structure is its braces.</summary>
     private static readonly HashSet<string> BraceIds =
-        ["csharp", "c", "cpp", "d", "java", "javascript", "typescript", "json", "css", "php", "rust", "go"];
+        ["csharp", "c", "d", "javascript", "json"];
 
     private static readonly HashSet<string> BraceExtensions =
-        [".cs", ".c", ".h", ".cpp", ".hpp", ".cc", ".d", ".java", ".js", ".mjs", ".ts", ".json", ".css", ".php", ".rs", ".go"];
+        [".cs", ".c", ".h", ".d", ".js", ".mjs", ".json"];
 
     private FoldingManager? _folding;
 
@@ -48,6 +35,8 @@ public partial class EditorPaneView
         var manager = HighlightingManager.Instance;
         return doc.SyntaxOverride switch
         {
+            // By extension .md would take "MarkDownWithFontSize", whose headings overlap the next line.
+            null when doc.IsMarkdown => manager.GetDefinition("MarkDown"),
             null => manager.GetDefinitionByExtension(doc.Extension),
             "plain" => null,
             var id => manager.GetDefinition(DefinitionNames.GetValueOrDefault(id, id))

@@ -48,12 +48,6 @@ public partial class MainWindow
     private void OnRailPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(FileList);
-        // Middle click closes, as on tabs elsewhere.
-        if (point.Properties.IsMiddleButtonPressed && DragBroker.DocAt(e.Source) is { } doc)
-        {
-            _vm?.CloseDocumentCommand.Execute(doc);
-            return;
-        }
         _railPressedDoc = point.Properties.IsLeftButtonPressed ? DragBroker.DocAt(e.Source) : null;
         _railPressedAt = point.Position;
     }

@@ -97,8 +97,10 @@ public sealed class PaneHost : UserControl
         var panes = _viewModel.Panes.ToList();
         // Star columns are matched to panes by position. Any count mismatch skips the capture.
         if (stars.Count != panes.Count) return;
+        // GridSplitter leaves pixel-sized stars; shares are kept on the scale of 1, where new panes start.
+        var average = stars.Sum(c => c.Width.Value) / stars.Count;
         for (var i = 0; i < panes.Count; i++)
-            panes[i].WidthShare = stars[i].Width.Value;
+            panes[i].WidthShare = stars[i].Width.Value / average;
         _viewModel.NotePaneLayoutChanged();
     }
 }

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -72,10 +74,10 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J3_StartLoadsSettingsRestoresTheSessionAndOpensCommandLineFilesOnTop()
+    public void J3_J36_TheAppStartsFromItsLifetimeWithSettingsSessionAndArgumentsAndItsShutdownFlushesTheSession()
     {
-        var sessionDir = AppHarness.NewDir();
-        var store = new SessionStore(sessionDir);
+        if (Directory.Exists(AppPaths.SessionDir)) Directory.Delete(AppPaths.SessionDir, recursive: true);
+        var store = new SessionStore(AppPaths.SessionDir);
         var draftId = Guid.NewGuid();
         store.SaveBuffer(draftId, "draft\nsecond line");
         store.SaveManifest(new SessionManifest
@@ -88,26 +90,37 @@ public class JobsATests
         AppPaths.EnsureCreated();
         var settingsBefore = File.Exists(AppPaths.SettingsFile) ? File.ReadAllText(AppPaths.SettingsFile) : null;
         File.WriteAllText(AppPaths.SettingsFile, """{ "Theme": "bone", "WordWrap": false }""");
+        var app = Application.Current!;
+        var desktop = new ClassicDesktopStyleApplicationLifetime { Args = [argument] };
         try
         {
-            VelnoroApp.Settings.Load();
-            VelnoroApp.Settings.Apply();
-            var (window, vm) = AppHarness.Open(sessionDir, argument);
+            // A fresh App, as the lifetime is fixed once the running one has started.
+            new VelnoroApp { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
+            desktop.ShutdownRequested += (_, e) => e.Cancel = true;   // after App's flush: the test process's dispatcher goes on
+            var window = (MainWindow)desktop.MainWindow!;
+            var vm = (MainWindowViewModel)window.DataContext!;
+            window.Show();
+            AppHarness.Settle();
 
-            Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);
-            Assert.Equal(Color.Parse("#FBF6EA"), ((ISolidColorBrush)Application.Current.Resources["DoomBgBrush"]!).Color);
+            Assert.Equal(ThemeVariant.Light, app.RequestedThemeVariant);
+            Assert.Equal(Color.Parse("#FBF6EA"), ((ISolidColorBrush)app.Resources["DoomBgBrush"]!).Color);
             Assert.False(UiKit.Editor(window, vm).WordWrap);
-
             var draft = vm.Documents[0];
             Assert.Equal(("new 3", "draft\nsecond line", true, 7), (draft.DisplayName, draft.Document.Text, draft.IsDirty, draft.CaretOffset));
             Assert.Equal([2], draft.BookmarkLines);
             Assert.Equal(2, vm.Documents.Count);
             Assert.Equal(argument, vm.ActiveDocument!.FilePath);
             Assert.Equal("from the command line", vm.ActiveDocument.Document.Text);
-            window.Close();
+
+            UiKit.Editor(window, vm).Document.Insert(0, "kept across quit, ");
+            vm.QuitCommand.Execute(null);
+            Assert.False(window.IsVisible);
+            desktop.TryShutdown();                             // as the running lifetime does once its last window closed
+            Assert.Equal("kept across quit, from the command line", store.LoadBuffer(vm.ActiveDocument.Id));
         }
         finally
         {
+            desktop.Dispose();
             if (settingsBefore is null) File.Delete(AppPaths.SettingsFile);
             else File.WriteAllText(AppPaths.SettingsFile, settingsBefore);
             VelnoroApp.Settings.Load();
@@ -256,6 +269,13 @@ public class JobsATests
         vm.ToggleTableModeCommand.Execute(null);
         try
         {
+            foreach (var column in new[] { "created", "saved", "modified" })
+            {
+                vm.SortByCommand.Execute(column);
+                AppHarness.Settle();
+                var header = window.GetVisualDescendants().OfType<Button>().Single(b => b.CommandParameter as string == column);
+                Assert.True(((TextBlock)header.Content!).TextLayout.Width <= header.Bounds.Width, column + ": the sort arrow is cut off");
+            }
             vm.SortByCommand.Execute("name");
             Assert.Equal(["a.txt", "b.txt", "c.txt", "new 1"], Names(vm.FilteredDocuments));
             vm.SortByCommand.Execute("name");
@@ -315,6 +335,19 @@ public class JobsATests
         AppHarness.Settle();
         Assert.Equal([[first, second]], Layout());
         Assert.Single(window.GetVisualDescendants().OfType<EditorPaneView>());
+
+        // A splitter drag leaves star widths in pixels; the shares keep their proportions on the scale of 1.
+        vm.SplitRightCommand.Execute(null);
+        AppHarness.Settle();
+        var grid = (Grid)window.GetVisualDescendants().OfType<PaneHost>().Single().Content!;
+        var stars = grid.ColumnDefinitions.Where(c => c.Width.IsStar).ToList();
+        (stars[0].Width, stars[1].Width) = (new GridLength(600, GridUnitType.Star), new GridLength(300, GridUnitType.Star));
+        grid.Children.OfType<GridSplitter>().Single().RaiseEvent(new VectorEventArgs { RoutedEvent = Thumb.DragCompletedEvent });
+        Assert.Equal([1.333, 0.667], vm.Panes.Select(p => Math.Round(p.WidthShare, 3)));
+        vm.SplitRightCommand.Execute(null);                // a new pane, at 1, is sized between the two, not squashed
+        AppHarness.Settle();
+        var widths = vm.Panes.Select(p => UiKit.PaneView(window, p).Bounds.Width).ToArray();
+        Assert.InRange(widths[2], widths[1] + 1, widths[0] - 1);
         window.Close();
     }
 
@@ -543,6 +576,7 @@ public class JobsATests
         AppHarness.Settle();
         var panel = editor.SearchPanel;
         Assert.False(panel.IsClosed);
+        Assert.True(window.FocusManager!.GetFocusedElement() is Visual box && panel.IsVisualAncestorOf(box));   // the query goes to the box
         Assert.Equal(("beta", false), (panel.SearchPattern, panel.IsReplaceMode));
         vm.ReplaceCommand.Execute(null);
         Assert.True(panel.IsReplaceMode);

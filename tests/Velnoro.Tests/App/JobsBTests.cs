@@ -348,6 +348,9 @@ public class JobsBTests
         vm.SetSyntaxCommand.Execute("");                   // back to the extension
         Assert.Equal("C#", editor.SyntaxHighlighting?.Name);
         Assert.Null(vm.ActiveDocument!.SyntaxOverride);
+
+        vm.OpenPath(Write(dir, "n.md", "# Heading\ntext"));   // as Set Syntax > Markdown: headings keep the line height
+        Assert.Equal("MarkDown", PaneView(window).Editor.SyntaxHighlighting?.Name);
         window.Close();
     }
 
@@ -679,24 +682,9 @@ public class JobsBTests
         DesktopIntegration.EnsureRegistered();
 
         var entry = File.ReadAllText(file);
-        Assert.Contains($"Exec=\"{Environment.ProcessPath}\" %F", entry);
+        // The tests run in the dotnet host, which is handed the app's own assembly.
+        Assert.Contains($"Exec=\"{Environment.ProcessPath}\" \"{typeof(DesktopIntegration).Assembly.Location}\" %F", entry);
         Assert.Contains("Name=Velnoro Notes", entry);
         Assert.DoesNotContain("/old/place", entry);
-    }
-
-    [AvaloniaFact]
-    public void J36_quit_flushes_the_session()
-    {
-        var session = AppHarness.NewDir();
-        var (window, vm) = AppHarness.Open(session);
-        PaneView(window).Editor.Document.Insert(0, "kept across quit");
-        vm.QuitCommand.Execute(null);
-        Assert.False(window.IsVisible);
-        vm.FlushSession();                                 // App: ShutdownRequested
-
-        var (again, vm2) = AppHarness.Open(session);
-        Assert.Equal("kept across quit", vm2.ActiveDocument!.Document.Text);
-        Assert.True(vm2.ActiveDocument.IsDirty);
-        again.Close();
     }
 }
