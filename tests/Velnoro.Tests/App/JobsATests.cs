@@ -22,7 +22,7 @@ using VelnoroApp = Velnoro.App.App;
 
 namespace Velnoro.Tests.App;
 
-/// <summary>One test per job, J1–J18, each going through the program's own joins.</summary>
+/// <summary>One headless test per job, from the command line, start and quit through find in open files, each going through the program's own joins.</summary>
 public class JobsATests
 {
     [Fact]

@@ -20,26 +20,9 @@ using static Velnoro.Tests.App.UiKit;
 
 namespace Velnoro.Tests.App;
 
-/// <summary>Issue 7: one headless test per job, J19–J36, through the app's own joins.</summary>
+/// <summary>One headless test per job, from bookmarks through the desktop entry, each going through the program's own joins.</summary>
 public class JobsBTests
 {
-    // ------------------------------------------------------------------ helpers --
-
-    internal static string Write(string dir, string name, string text) => WriteBytes(dir, name, Encoding.UTF8.GetBytes(text));
-
-    internal static string WriteBytes(string dir, string name, byte[] bytes)
-    {
-        var path = Path.Combine(dir, name);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
-    internal static EditorPaneView PaneView(MainWindow window) =>
-        window.GetVisualDescendants().OfType<EditorPaneView>().First();
-
-    internal static MenuItem MenuItemOf(IEnumerable<object> items, string header) =>
-        items.OfType<MenuItem>().First(i => i.Header as string == header);
-
     private static DocumentViewModel Doc(MainWindowViewModel vm, string path) => vm.Documents.Single(d => d.FilePath == path);
 
     private static void Show(MainWindowViewModel vm, DocumentViewModel doc)
@@ -48,15 +31,12 @@ public class JobsBTests
         AppHarness.Settle();
     }
 
-    // --------------------------------------------------------------------- jobs --
-
     [AvaloniaFact]
-    public void J19_bookmarks_toggle_jump_across_files_panel_and_gutter()
+    public void J19_BookmarksToggleJumpAcrossFilesPanelAndGutter()
     {
-        var dir = AppHarness.NewDir();
-        string a = Write(dir, "a.txt", "a1\na2\na3"), b = Write(dir, "b.txt", "b1\nb2\nb3");
+        string a = NewFile("a.txt", "a1\na2\na3"), b = NewFile("b.txt", "b1\nb2\nb3");
         var (window, vm) = AppHarness.Open(null, a, b);
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         DocumentViewModel docA = Doc(vm, a), docB = Doc(vm, b);
 
         Show(vm, docA);
@@ -103,10 +83,9 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J20_encodings_detect_convert_risk_tip_and_line_endings_in_one_undo()
+    public async Task J20_EncodingsDetectConvertRiskTipAndLineEndingsInOneUndo()
     {
-        var dir = AppHarness.NewDir();
-        var path = WriteBytes(dir, "w.txt", [0x63, 0x61, 0x66, 0xE9, 0x0D, 0x0A, 0x78]);   // "café\r\nx" in 1252
+        var path = NewFile("w.txt", [0x63, 0x61, 0x66, 0xE9, 0x0D, 0x0A, 0x78]);   // "café\r\nx" in 1252
         var (window, vm) = AppHarness.Open(null, path);
         var doc = vm.ActiveDocument!;
         Assert.Equal("café\r\nx", doc.Document.Text);
@@ -129,7 +108,7 @@ public class JobsBTests
 
         vm.ConvertEncodingCommand.Execute("Windows-1252");
         Assert.False(vm.EncodingAtRisk);
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         view.Editor.Document.Insert(0, "✓");               // typed: the tip follows once typing pauses
         await Task.Delay(1800);
         AppHarness.Settle();
@@ -139,7 +118,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J21_format_json_and_xml()
+    public void J21_FormatJsonAndXml()
     {
         var (window, vm) = AppHarness.Open();
         var doc = vm.ActiveDocument!;
@@ -159,13 +138,12 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J22_compare_with_saved_and_two_documents_in_a_tab_or_window()
+    public void J22_CompareWithSavedAndTwoDocumentsInATabOrWindow()
     {
-        var dir = AppHarness.NewDir();
-        var path = Write(dir, "c.txt", "one\ntwo\nthree");
+        var path = NewFile("c.txt", "one\ntwo\nthree");
         VApp.Settings.Apply();                             // as App does before the window: the theme's brushes
         var (window, vm) = AppHarness.Open(null, path);
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         var doc = vm.ActiveDocument!;
         view.Editor.Document.Replace(4, 3, "TWO");
 
@@ -191,7 +169,7 @@ public class JobsBTests
         other.Document.Text = "one\ntwo";
         Show(vm, doc);
         var menu = DocumentMenu.Build(vm, vm.ActivePane!, other, view);
-        Click(MenuItemOf(menu.Items, $"Compare with “{doc.DisplayName}”"));
+        MenuClick(menu.Items, $"Compare with “{doc.DisplayName}”");
         Assert.Equal($"⋈ c.txt ↔ {other.DisplayName}", vm.ActiveDocument!.DisplayName);
         Assert.True(vm.ActiveDocument.IsDiff);
 
@@ -218,10 +196,9 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J23_changed_on_disk_asks_on_activation_and_reloads()
+    public void J23_ChangedOnDiskAsksOnActivationAndReloads()
     {
-        var dir = AppHarness.NewDir();
-        var path = Write(dir, "d.txt", "mine");
+        var path = NewFile("d.txt", "mine");
         var (window, vm) = AppHarness.Open(null, path);
         var doc = vm.ActiveDocument!;
 
@@ -247,12 +224,11 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J24_markdown_preview_and_open_in_browser()
+    public void J24_MarkdownPreviewAndOpenInBrowser()
     {
-        var dir = AppHarness.NewDir();
-        string md = Write(dir, "n.md", "# Title\n\nSome *soft* text\n"), txt = Write(dir, "p.txt", "plain");
+        string md = NewFile("n.md", "# Title\n\nSome *soft* text\n"), txt = NewFile("p.txt", "plain");
         var (window, vm) = AppHarness.Open(null, md, txt);
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         Show(vm, Doc(vm, md));
 
         vm.ToggleMarkdownPreviewCommand.Execute(null);
@@ -287,10 +263,10 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J25_curl_builder_insert_clipboard_and_terminal()
+    public async Task J25_CurlBuilderInsertClipboardAndTerminal()
     {
         var (window, vm) = AppHarness.Open();
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         var doc = vm.ActiveDocument!;
         doc.Document.Text = "call https://example.com/api now";
         const string url = "https://example.com/api";
@@ -333,12 +309,11 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J26_syntax_colouring_by_extension_and_set_syntax()
+    public void J26_SyntaxColouringByExtensionAndSetSyntax()
     {
-        var dir = AppHarness.NewDir();
-        var path = Write(dir, "s.cs", "class A { }");
+        var path = NewFile("s.cs", "class A { }");
         var (window, vm) = AppHarness.Open(null, path);
-        var editor = PaneView(window).Editor;
+        var editor = Editor(window, vm);
         Assert.Equal("C#", editor.SyntaxHighlighting?.Name);
 
         vm.SetSyntaxCommand.Execute("xml");
@@ -349,19 +324,19 @@ public class JobsBTests
         Assert.Equal("C#", editor.SyntaxHighlighting?.Name);
         Assert.Null(vm.ActiveDocument!.SyntaxOverride);
 
-        vm.OpenPath(Write(dir, "n.md", "# Heading\ntext"));   // as Set Syntax > Markdown: headings keep the line height
-        Assert.Equal("MarkDown", PaneView(window).Editor.SyntaxHighlighting?.Name);
+        vm.OpenPath(NewFile("n.md", "# Heading\ntext"));   // as Set Syntax > Markdown: headings keep the line height
+        Assert.Equal("MarkDown", Editor(window, vm).SyntaxHighlighting?.Name);
         window.Close();
     }
 
     [AvaloniaFact]
-    public void J27_view_wrap_guard_numbers_whitespace_font_size_theme_scale_fonts()
+    public void J27_ViewWrapGuardNumbersWhitespaceFontSizeThemeScaleFonts()
     {
         var s = VApp.Settings.Current;
         var (wrap, numbers, spaces, size, theme, zoom, ui) =
             (s.WordWrap, s.ShowLineNumbers, s.ShowWhitespace, s.FontSize, s.Theme, s.ZoomPercent, s.UiFontFamily);
         var (window, vm) = AppHarness.Open();
-        var editor = PaneView(window).Editor;
+        var editor = Editor(window, vm);
         try
         {
             vm.WordWrapEnabled = true;
@@ -409,11 +384,11 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J28_distraction_free_page_and_escape()
+    public void J28_DistractionFreePageAndEscape()
     {
         VApp.Settings.Apply();                             // as App does before the window: the theme's brushes
         var (window, vm) = AppHarness.Open();
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         var df = VApp.Settings.Current.DistractionFree;
 
         vm.ToggleDistractionFreeCommand.Execute(null);
@@ -421,7 +396,7 @@ public class JobsBTests
         Assert.True(VApp.DistractionFree);
         Assert.Equal(WindowState.FullScreen, window.WindowState);
         Assert.False(vm.ChromeVisible);
-        view = PaneView(window);
+        view = PaneView(window, vm.ActivePane!);
         Assert.Equal(df.PageWidth, view.Editor.MaxWidth);
         Assert.Equal(df.SideRules, view.EdgeRules.IsVisible);
         Assert.Equal(df.RuledLines, view.Editor.TextArea.TextView.BackgroundRenderers.OfType<RuledLineRenderer>().Single().LineBrush is not null);
@@ -432,12 +407,12 @@ public class JobsBTests
         Assert.False(vm.DistractionFree);
         Assert.False(VApp.DistractionFree);
         Assert.Equal(WindowState.Normal, window.WindowState);
-        Assert.True(double.IsPositiveInfinity(PaneView(window).Editor.MaxWidth));
+        Assert.True(double.IsPositiveInfinity(Editor(window, vm).MaxWidth));
         window.Close();
     }
 
     [AvaloniaFact]
-    public async Task J29_settings_dialog_rebinds_shortcuts_with_conflict_and_reset_and_save_folder()
+    public async Task J29_SettingsDialogRebindsShortcutsWithConflictAndResetAndSaveFolder()
     {
         var (window, vm) = AppHarness.Open();
         var saveDir = VApp.Settings.Current.DefaultSaveDirectory;
@@ -493,7 +468,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J30_toolbar_from_settings_hide_customize_and_tool_area_placement()
+    public void J30_ToolbarFromSettingsHideCustomizeAndToolAreaPlacement()
     {
         var (window, vm) = AppHarness.Open();
         var bar = window.Toolbar;
@@ -508,7 +483,7 @@ public class JobsBTests
             Assert.Same(vm.FormatJsonCommand, bar.Items.Children.OfType<Button>().Single().Command);
 
             var menuItems = bar.ContextMenu!.Items.Cast<object>().ToList();
-            Click(MenuItemOf(menuItems, "Customize…"));
+            MenuClick(menuItems, "Customize…");
             var dialog = Dialog<SettingsDialog>(window);
             Assert.True(dialog.ToolbarScrollHost.IsVisible);
             var builder = dialog.ToolbarPane;
@@ -520,7 +495,7 @@ public class JobsBTests
             dialog.Cancel();
             AppHarness.Settle();
 
-            Click(MenuItemOf(menuItems, "Hide Toolbar"));
+            MenuClick(menuItems, "Hide Toolbar");
             Assert.False(bar.IsVisible);
 
             vm.ToggleToolAreaPlacementCommand.Execute(null);
@@ -536,7 +511,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J31_about_dialog_and_third_party_notices()
+    public async Task J31_AboutDialogAndThirdPartyNotices()
     {
         var (window, vm) = AppHarness.Open();
         var shown = vm.ShowAboutCommand.ExecuteAsync(null);
@@ -553,12 +528,12 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J32_tab_menu_copies_and_opens_the_folder()
+    public async Task J32_TabMenuCopiesAndOpensTheFolder()
     {
-        var dir = AppHarness.NewDir();
-        var path = Write(dir, "t.txt", "x");
+        var path = NewFile("t.txt", "x");
+        var dir = Path.GetDirectoryName(path)!;
         var (window, vm) = AppHarness.Open(null, path);
-        var view = PaneView(window);
+        var view = PaneView(window, vm.ActivePane!);
         var doc = vm.ActiveDocument!;
         var menu = DocumentMenu.Build(vm, vm.ActivePane!, doc, view);
         var copy = MenuItemOf(menu.Items, "Copy");
@@ -566,7 +541,7 @@ public class JobsBTests
 
         async Task<string?> Copied(string header)
         {
-            Click(MenuItemOf(copy.Items, header));
+            MenuClick(copy.Items, header);
             return await window.Clipboard!.GetTextAsync();
         }
         Assert.Equal("t.txt", await Copied("Filename"));
@@ -590,8 +565,8 @@ public class JobsBTests
         {
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + oldPath);
             Environment.SetEnvironmentVariable("TERMINAL", terminal);
-            Click(MenuItemOf(open.Items, "Open Folder"));
-            Click(MenuItemOf(open.Items, "Open Folder in Terminal"));
+            MenuClick(open.Items, "Open Folder");
+            MenuClick(open.Items, "Open Folder in Terminal");
         }
         finally
         {
@@ -607,10 +582,10 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J33_web_search_and_open_link_from_the_text_menu()
+    public void J33_WebSearchAndOpenLinkFromTheTextMenu()
     {
         var (window, vm) = AppHarness.Open();
-        var editor = PaneView(window).Editor;
+        var editor = Editor(window, vm);
         editor.Document.Text = "fix a&b see https://example.org/x?q=1 end";
         var launched = new List<string>();
         Browser.LaunchOverride = uri => { launched.Add(uri); return true; };
@@ -621,7 +596,7 @@ public class JobsBTests
             editor.Select(4, 3);                            // "a&b"
             editor.TextArea.RaiseEvent(new ContextRequestedEventArgs());   // menu key / right click
             AppHarness.Settle();
-            Click(MenuItemOf(items, "Search the Web for Selection"));
+            MenuClick(items, "Search the Web for Selection");
             menu.Close();
 
             editor.Select(15, 0);                           // caret inside the link
@@ -641,7 +616,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J34_a_probe_starts_from_its_variable_and_logs()
+    public async Task J34_AProbeStartsFromItsVariableAndLogs()
     {
         const string log = "/tmp/dw-dirtyprobe.log";
         long start = File.Exists(log) ? new FileInfo(log).Length : 0;
@@ -673,7 +648,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J35_desktop_entry_written_under_the_data_folder()
+    public void J35_DesktopEntryWrittenUnderTheDataFolder()
     {
         var file = Path.Combine(AppHarness.Root, "data", "applications", "velnoro.desktop");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);

@@ -10,7 +10,7 @@ using Velnoro.Core.Session;
 
 namespace Velnoro.Tests.App;
 
-/// <summary>The rules, branches and error paths jobs J1–J18 rest on.</summary>
+/// <summary>The rules, branches and error paths of start-up, files, the session, the rail, panes, editing and find.</summary>
 public class RulesATests
 {
     [Fact]

@@ -3,24 +3,22 @@ using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Velnoro.App.Services;
 using Velnoro.App.Views;
-using static Velnoro.Tests.App.JobsBTests;
 using static Velnoro.Tests.App.UiKit;
 
 namespace Velnoro.Tests.App;
 
-/// <summary>Issue 7: the rules, branches and error paths J19–J36 rest on that core tests don't cover.</summary>
+/// <summary>The rules, branches and error paths of encodings, formatting, compare, disk changes, the browser and bookmark jumps that core tests don't cover.</summary>
 public class RulesBTests
 {
     private static readonly Encoding Ansi = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
 
     [AvaloniaFact]
-    public async Task Encoding_loss_on_save_cancel_keeps_the_file_save_with_loss_writes_question_marks_utf8_converts()
+    public async Task EncodingLossOnSaveCancelKeepsTheFileSaveWithLossWritesQuestionMarksUtf8Converts()
     {
-        var dir = AppHarness.NewDir();
-        var path = WriteBytes(dir, "l.txt", Ansi.GetBytes("café"));   // é: no UTF-8, so read as Windows-1252
+        var path = NewFile("l.txt", Ansi.GetBytes("café"));   // é: no UTF-8, so read as Windows-1252
         var (window, vm) = AppHarness.Open(null, path);
         var doc = vm.ActiveDocument!;
-        var editor = PaneView(window).Editor;
+        var editor = Editor(window, vm);
         editor.Document.Insert(4, "✓");
 
         async Task<EncodingLossDialog> Save(string answer)
@@ -51,7 +49,7 @@ public class RulesBTests
     }
 
     [AvaloniaFact]
-    public void Format_of_invalid_json_or_xml_reports_in_the_status_bar_and_keeps_the_text()
+    public void FormatOfInvalidJsonOrXmlReportsInTheStatusBarAndKeepsTheText()
     {
         var (window, vm) = AppHarness.Open();
         var doc = vm.ActiveDocument!;
@@ -68,11 +66,10 @@ public class RulesBTests
     }
 
     [AvaloniaFact]
-    public void Reinterpret_rereads_the_disk_so_a_wrong_pick_is_undone_by_the_right_one_and_an_untitled_only_relabels()
+    public void ReinterpretRereadsTheDiskSoAWrongPickIsUndoneByTheRightOneAndAnUntitledOnlyRelabels()
     {
-        var dir = AppHarness.NewDir();
         var bytes = Ansi.GetBytes("café");
-        var path = WriteBytes(dir, "r.txt", bytes);
+        var path = NewFile("r.txt", bytes);
         var (window, vm) = AppHarness.Open(null, path);
         var doc = vm.ActiveDocument!;
 
@@ -94,10 +91,9 @@ public class RulesBTests
     }
 
     [AvaloniaFact]
-    public void Compare_with_nothing_to_show_says_so_and_opens_no_tab()
+    public void CompareWithNothingToShowSaysSoAndOpensNoTab()
     {
-        var dir = AppHarness.NewDir();
-        string a = Write(dir, "a.txt", "same\ntext"), b = Write(dir, "b.txt", "same\ntext");
+        string a = NewFile("a.txt", "same\ntext"), b = NewFile("b.txt", "same\ntext");
         var (window, vm) = AppHarness.Open(null, a, b);
         var docB = vm.ActiveDocument!;
         var docA = vm.Documents.Single(d => d.FilePath == a);
@@ -118,10 +114,9 @@ public class RulesBTests
     }
 
     [AvaloniaFact]
-    public void External_change_other_answers_close_a_deleted_file_or_keep_my_text_as_unsaved()
+    public void ExternalChangeOtherAnswersCloseADeletedFileOrKeepMyTextAsUnsaved()
     {
-        var dir = AppHarness.NewDir();
-        string gone = Write(dir, "gone.txt", "g"), kept = Write(dir, "kept.txt", "mine");
+        string gone = NewFile("gone.txt", "g"), kept = NewFile("kept.txt", "mine");
         var (window, vm) = AppHarness.Open(null, gone, kept);
         var docKept = vm.ActiveDocument!;
 
@@ -141,7 +136,7 @@ public class RulesBTests
     }
 
     [AvaloniaFact]
-    public void Browser_and_bookmark_jumps_with_nothing_to_act_on_say_so()
+    public void BrowserAndBookmarkJumpsWithNothingToActOnSaySo()
     {
         var (window, vm) = AppHarness.Open();
         vm.ActiveDocument!.Document.Text = "not saved";

@@ -1,3 +1,4 @@
+using System.Text;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -10,10 +11,12 @@ namespace Velnoro.Tests.App;
 /// <summary>Small lookups the app tests share.</summary>
 internal static class UiKit
 {
-    public static string NewFile(string name, string text)
+    public static string NewFile(string name, string text) => NewFile(name, Encoding.UTF8.GetBytes(text));
+
+    public static string NewFile(string name, byte[] bytes)
     {
         var path = Path.Combine(AppHarness.NewDir(), name);
-        File.WriteAllText(path, text);
+        File.WriteAllBytes(path, bytes);
         return path;
     }
 
@@ -47,11 +50,10 @@ internal static class UiKit
         AppHarness.Settle();
     }
 
-    public static void MenuClick(IEnumerable<object?> items, string header)
-    {
-        items.OfType<MenuItem>().Single(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        AppHarness.Settle();
-    }
+    public static MenuItem MenuItemOf(IEnumerable<object?> items, string header) =>
+        items.OfType<MenuItem>().Single(i => i.Header as string == header);
+
+    public static void MenuClick(IEnumerable<object?> items, string header) => Click(MenuItemOf(items, header));
 
     /// <summary>The File menu's Recent entry for a path (or a plain header), built as the menu opens.</summary>
     public static MenuItem RecentItem(MainWindow window, string header)

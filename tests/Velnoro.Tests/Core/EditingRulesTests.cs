@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Velnoro.Tests.Core;
 
-/// <summary>One test per first-commit editing rule: each fails if that rule's main behaviour breaks.</summary>
+/// <summary>One test per editing rule: each fails if that rule's main behaviour breaks.</summary>
 public class EditingRulesTests
 {
     [Fact]
