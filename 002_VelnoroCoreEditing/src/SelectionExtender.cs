@@ -74,7 +74,9 @@ public static class SelectionExtender
             // The count start - lineStart limits the backward search to this line. Example: line
             // at 10, start 15, searches 14 down to 10.
             int open = start > lineStart ? text.LastIndexOf(quote, start - 1, start - lineStart) : -1; // previous on THIS line
-            if (open < 0)
+            // Only an opening quote starts a string: the quotes of this kind before it on the line
+            // must pair up, else it closes an earlier string.
+            if (open < 0 || text.AsSpan(lineStart, open - lineStart).Count(quote) % 2 != 0)
                 continue;
             // The search starts past the opening quote, so an empty selection right after it
             // cannot pair that quote with itself.

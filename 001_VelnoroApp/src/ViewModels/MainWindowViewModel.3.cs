@@ -134,11 +134,8 @@ public partial class MainWindowViewModel : ViewModelBase
     private void FocusFileList() => FileRailFocusRequested?.Invoke();
 
     [RelayCommand]
-    private void CloseDocument(DocumentViewModel? doc)
-    {
-        if (doc is not null)
-            CloseDocumentAsync(doc);
-    }
+    private Task CloseDocument(DocumentViewModel? doc) =>
+        doc is not null ? CloseDocumentAsync(doc) : Task.CompletedTask;
 
     public void FocusEditor() => ActivePane?.RequestEditorFocus();
 

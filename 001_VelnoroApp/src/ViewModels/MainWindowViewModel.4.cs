@@ -92,7 +92,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private static string OneInsert(string kind) => kind switch
     {
         "datetime" => DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
-        "iso" => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+        "iso" => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture),
         "unix" => DateTimeOffset.Now.ToUnixTimeSeconds().ToString(),
         "guid-upper" => Guid.NewGuid().ToString("D").ToUpperInvariant(),
         "guid-n" => Guid.NewGuid().ToString("N"),

@@ -167,15 +167,8 @@ public partial class PaneViewModel : ViewModelBase
     private void ClosePane() => _owner.ClosePane(this);
 
     [RelayCommand]
-    private void CloseDocument()
-    {
-        if (ActiveDocument is { } doc)
-        {
-            // The returned task is discarded, so the command returns without waiting for the close
-            // to finish.
-            _ = _owner.CloseDocumentAsync(doc);
-        }
-    }
+    private Task CloseDocument() =>
+        ActiveDocument is { } doc ? _owner.CloseDocumentAsync(doc) : Task.CompletedTask;
 
     [RelayCommand]
     private void ToggleMarkdownPreview()
@@ -183,16 +176,11 @@ public partial class PaneViewModel : ViewModelBase
         MarkdownPreview = !MarkdownPreview;
     }
 
+    // Closing goes through the owner with this pane, so the tab is closed where it was clicked,
+    // not in whichever pane is active.
     [RelayCommand]
-    private void CloseTab(DocumentViewModel? doc)
-    {
-        if (doc is not null)
-        {
-            // Closing goes through the owner with this pane, so the tab is closed where it was
-            // clicked, not in whichever pane is active.
-            _ = _owner.CloseTabAsync(this, doc);
-        }
-    }
+    private Task CloseTab(DocumentViewModel? doc) =>
+        doc is not null ? _owner.CloseTabAsync(this, doc) : Task.CompletedTask;
 
     [RelayCommand]
     private void ShowDocument(DocumentViewModel? doc)

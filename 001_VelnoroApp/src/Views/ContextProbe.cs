@@ -41,7 +41,7 @@ public static class ContextProbe
                 input.DynamicInvoke(Activator.CreateInstance(typeof(RawPointerEventArgs),
                     new object[] { mouse, ts++, window, t, p, m })!);
             }
-            async void Fire()
+            async Task Fire()
             {
                 editor.Document.Text = "photosynthesis and mitochondria are cellular topics";
                 // Selects "photosynthesis", characters 0 to 13.
@@ -60,7 +60,8 @@ public static class ContextProbe
                 Gesture(RawPointerEventType.RightButtonUp, p, 0);
                 Line($"right-clicked at {p}");
             }
-            Dispatcher.UIThread.Post(Fire);
+            // The posted step logs its own failure: the catch below has returned by then.
+            Dispatcher.UIThread.Post(async () => { try { await Fire(); } catch (Exception ex) { Line("EX " + ex); } });
         }
         catch (Exception ex) { Line("EX " + ex); }
     }

@@ -166,7 +166,7 @@ public static class DocumentMenu
                 // Waits at most two seconds for the DBus reply. A timeout leaves the call assumed
                 // to have worked; only a finished call with a nonzero exit code falls back to
                 // opening the plain directory.
-                var proc = Process.Start(psi);
+                using var proc = Process.Start(psi);
                 if (proc == null || (proc.WaitForExit(2000) && proc.ExitCode != 0))
                     Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
             }

@@ -87,8 +87,7 @@ public sealed class MenuFlowPanel : Panel, INavigableContainer
         double width = 0, height = 0;
         foreach (var row in rows)
         {
-            // A paired row counts the shared column plus every later item, although arrange places
-            // only the second one.
+            // A paired row counts the shared column plus every later item.
             double rowWidth = row.Count > 1
                 ? _col1Width + row.Skip(1).Sum(c => c.DesiredSize.Width)
                 : row[0].DesiredSize.Width;
@@ -112,9 +111,15 @@ public sealed class MenuFlowPanel : Panel, INavigableContainer
             else
             {
                 row[0].Arrange(new Rect(0, y, _col1Width, rowHeight));
-                // Column 2 fills to the panel edge and is clamped at 0 when the panel is narrower
-                // than column 1; items past the second in a row are not arranged.
-                row[1].Arrange(new Rect(_col1Width, y, Math.Max(0, finalSize.Width - _col1Width), rowHeight));
+                // Items past the second take their desired widths, as measured, and the last fills
+                // to the panel edge, clamped at 0 when the panel is narrower than the row.
+                double x = _col1Width;
+                for (int k = 1; k < row.Count; k++)
+                {
+                    double w = k < row.Count - 1 ? row[k].DesiredSize.Width : Math.Max(0, finalSize.Width - x);
+                    row[k].Arrange(new Rect(x, y, w, rowHeight));
+                    x += w;
+                }
             }
             y += rowHeight;
         }

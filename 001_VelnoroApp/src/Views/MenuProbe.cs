@@ -42,9 +42,9 @@ public static class MenuProbe
                 return;
             }
 
-            // Opening the menu and focusing touch controls, so this runs on the UI thread;
-            // exceptions inside this lambda are not caught by the outer try.
-            Dispatcher.UIThread.Post(async () =>
+            // Opening the menu and focusing touch controls, so this runs on the UI thread; the
+            // posted step logs its own failure, since the outer try has returned by then.
+            Func<Task> open = async () =>
             {
                 menu.Open();
                 top.Focus();
@@ -77,7 +77,8 @@ public static class MenuProbe
                     input.DynamicInvoke(args);
                     Log($"hovered inlineN at {pt}");
                 }
-            });
+            };
+            Dispatcher.UIThread.Post(async () => { try { await open(); } catch (Exception ex) { Log("EX " + ex); } });
         }
         catch (Exception ex) { Log("EX " + ex); }
     }

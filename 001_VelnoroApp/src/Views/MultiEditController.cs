@@ -47,6 +47,8 @@ public sealed class MultiEditController : IBackgroundRenderer
     private readonly TextEditor _editor;
     private readonly List<Segment> _segments = new();
     private bool _replaying;
+    // Set from TextEntering to TextEntered: the TextArea's own edit of the primary while typing.
+    private bool _entering;
 
     /// <summary>
     /// A first call with a selection takes that exact text, otherwise the word under the caret.
@@ -145,6 +147,8 @@ public sealed class MultiEditController : IBackgroundRenderer
         _editor.TextArea.TextEntered += OnTextEntered;
         _editor.TextArea.AddHandler(InputElement.KeyDownEvent, OnKeyDownTunnel, RoutingStrategies.Tunnel);
         _editor.TextArea.Caret.PositionChanged += OnCaretMoved;
+        // Any other edit (paste, cut, indent...) changes one location only, so the group ends.
+        _editor.TextChanged += (_, _) => { if (!_replaying && !_entering && IsActive) Clear(); };
         _editor.TextArea.TextView.BackgroundRenderers.Add(this);
     }
 
@@ -170,6 +174,7 @@ public sealed class MultiEditController : IBackgroundRenderer
     private void OnTextEntering(object? sender, TextInputEventArgs e)
     {
         if (!IsActive || _replaying || string.IsNullOrEmpty(e.Text)) return;
+        _entering = true;
         OpenUndoGroup();
         // The primary is always the last segment added, and it is the one the TextArea edits
         // itself.
@@ -199,6 +204,7 @@ public sealed class MultiEditController : IBackgroundRenderer
 
     private void OnTextEntered(object? sender, TextInputEventArgs e)
     {
+        _entering = false;
         if (!IsActive || _replaying || string.IsNullOrEmpty(e.Text)) return;
         var primary = _segments[^1];
         // Offset of the typed text inside the primary. Example: primary at 10, "ab" typed leaving

@@ -46,7 +46,7 @@ public sealed class RuledLineRenderer : IBackgroundRenderer
             // Rules stop once they fall below the visible height.
             if (rel > height) break;
             // This skips a row whose rule would lie more than half a pixel above the top edge.
-            if (rel - lineHeight < -0.5) continue; // topmost can start above 0
+            if (rel < -0.5) continue; // topmost row can start above 0
             drawingContext.DrawLine(pen, new Point(0, System.Math.Floor(rel) + 0.5), new Point(width, System.Math.Floor(rel) + 0.5));
         }
     }

@@ -73,7 +73,7 @@ public static class ToolbarDndProbe
             // Index 5 is dragged onto index 4, so the bar needs at least six containers; with
             // fewer, Center throws and the catch block logs it.
             Point from = default, to = default;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
                 var barL = builder.BarList;
                 from = Center(barL.ContainerFromIndex(5));

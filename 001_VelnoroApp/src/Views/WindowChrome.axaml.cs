@@ -41,10 +41,11 @@ public partial class WindowChrome : UserControl
             // tree.
             host.PropertyChanged += OnHostPropertyChanged;
         };
-        DetachedFromVisualTree += (_, _) =>
+        DetachedFromVisualTree += (_, e) =>
         {
             // Pairs with the attach handler; without it each re-attach would add another handler.
-            if (Host is { } host) host.PropertyChanged -= OnHostPropertyChanged;
+            // The root the control leaves is taken from the event: Host is already null here.
+            if (e.Root is Window host) host.PropertyChanged -= OnHostPropertyChanged;
         };
     }
 

@@ -535,6 +535,13 @@ public class JobsATests
         Assert.Equal("call(x, beta) x", editor.Text);
         vm.UndoCommand.Execute(null);
         Assert.Equal("call(alpha, beta) alpha", editor.Text);
+        // A cut over the primary ends the group, so later typing lands at the caret alone.
+        editor.Select(6, 0);
+        vm.AddNextOccurrenceCommand.Execute(null);
+        vm.AddNextOccurrenceCommand.Execute(null);
+        vm.CutCommand.Execute(null);
+        editor.TextArea.PerformTextInput("x");
+        Assert.Equal("call(alpha, beta) x", editor.Text);
 
         editor.Document.Text = "abcd\nefgh\nijkl";
         AppHarness.Settle();

@@ -93,6 +93,9 @@ public class EditingRulesTests
                 (0, 24),    // the line
             ],
             steps);
+        // Between two strings, the closing quote of one and the opening quote of the next pair
+        // with nothing: the bracket content comes next.
+        Assert.Equal((2, 11), SelectionExtender.Extend("f(\"a\", x, \"b\")", 7, 1));
     }
 
     [Fact]
