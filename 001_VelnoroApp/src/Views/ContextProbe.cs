@@ -60,8 +60,8 @@ public static class ContextProbe
                 Gesture(RawPointerEventType.RightButtonUp, p, 0);
                 Line($"right-clicked at {p}");
             }
-            // The posted step logs its own failure: the catch below has returned by then.
-            Dispatcher.UIThread.Post(async () => { try { await Fire(); } catch (Exception ex) { Line("EX " + ex); } });
+            // Awaited, so a failure inside the step reaches the catch below.
+            await Dispatcher.UIThread.InvokeAsync(Fire);
         }
         catch (Exception ex) { Line("EX " + ex); }
     }

@@ -42,9 +42,9 @@ public static class MenuProbe
                 return;
             }
 
-            // Opening the menu and focusing touch controls, so this runs on the UI thread; the
-            // posted step logs its own failure, since the outer try has returned by then.
-            Func<Task> open = async () =>
+            // Opening the menu and focusing touch controls, so this runs on the UI thread; it is
+            // awaited, so exceptions inside this lambda reach the outer catch.
+            await Dispatcher.UIThread.InvokeAsync(async () =>
             {
                 menu.Open();
                 top.Focus();
@@ -77,8 +77,7 @@ public static class MenuProbe
                     input.DynamicInvoke(args);
                     Log($"hovered inlineN at {pt}");
                 }
-            };
-            Dispatcher.UIThread.Post(async () => { try { await open(); } catch (Exception ex) { Log("EX " + ex); } });
+            });
         }
         catch (Exception ex) { Log("EX " + ex); }
     }
