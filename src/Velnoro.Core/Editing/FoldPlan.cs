@@ -23,11 +23,11 @@ public static class FoldPlan
     {
         // A section counts as outermost when no other section holds it; two sections with the same
         // lines hold each other, so neither counts.
-        bool EnclosesAll(int i) =>
+        bool IsOutermost(int i) =>
             !sections.Where((_, j) => j != i).Any(o => o.FirstLine <= sections[i].FirstLine && o.LastLine >= sections[i].LastLine);
         // Exempts only when exactly one section is outermost; with zero or several, every section
         // folds.
-        bool exemptRoot = Enumerable.Range(0, sections.Count).Count(EnclosesAll) == 1;
-        return Enumerable.Range(0, sections.Count).Where(i => !(exemptRoot && EnclosesAll(i))).ToList();
+        bool exemptRoot = Enumerable.Range(0, sections.Count).Count(IsOutermost) == 1;
+        return Enumerable.Range(0, sections.Count).Where(i => !(exemptRoot && IsOutermost(i))).ToList();
     }
 }

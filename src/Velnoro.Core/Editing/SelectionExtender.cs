@@ -122,25 +122,25 @@ public static class SelectionExtender
     /// </summary>
     private static void ConsiderBrackets(string text, int start, int end, Action<int, int> consider)
     {
-        System.Collections.Generic.Dictionary<char, char> closes1 = new() { [')'] = '(', [']'] = '[', ['}'] = '{', ['>'] = '<' };
-        System.Collections.Generic.Dictionary<char, char> opens = new() { ['('] = ')', ['['] = ']', ['{'] = '}', ['<'] = '>' };
-        System.Collections.Generic.Dictionary<char, int> unmatched1 = new() { ['('] = 0, ['['] = 0, ['{'] = 0, ['<'] = 0 };
+        Dictionary<char, char> closes = new() { [')'] = '(', [']'] = '[', ['}'] = '{', ['>'] = '<' };
+        Dictionary<char, char> opens = new() { ['('] = ')', ['['] = ']', ['{'] = '}', ['<'] = '>' };
+        Dictionary<char, int> unmatched = new() { ['('] = 0, ['['] = 0, ['{'] = 0, ['<'] = 0 };
         int found = 0;
         // At most six pairs are offered, going outward, within MaxScan chars before the selection.
         for (int i = start - 1, scanLimit = Math.Max(0, start - MaxScan); i >= scanLimit && found < 6; i--)
         {
             char c = text[i];
-            if (closes1.TryGetValue(c, out char open1))
+            if (closes.TryGetValue(c, out char open))
             {
                 // A closer passed while scanning left belongs to a pair that lies fully before the
                 // selection, so it is counted to skip its opener.
-                unmatched1[open1]++;                                              // another one opening after i
+                unmatched[open]++;                                              // another one opening after i
             }
             else if (opens.TryGetValue(c, out char close))
             {
-                if (unmatched1[c] > 0)
+                if (unmatched[c] > 0)
                 {
-                    unmatched1[c]--;                                              // closed by an opener after i
+                    unmatched[c]--;                                              // closed by an opener after i
                 }
                 else
                 {
@@ -194,10 +194,9 @@ public static class SelectionExtender
         // Requires start > 1 so there is a char before the dot to start the segment from.
         if (start > 1 && text[start - 1] is '.')
         {
-            int? chainStart = SegmentStartBackward(text, start - 2);
-            if (chainStart is { } chainStartValue)
+            if (SegmentStartBackward(text, start - 2) is { } chainStart)
             {
-                consider(chainStartValue, end);
+                consider(chainStart, end);
             }
         }
 

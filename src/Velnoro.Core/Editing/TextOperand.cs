@@ -117,13 +117,13 @@ public static class TextOperand
                 continue;
             }
 
-            char? close = ClosingOf(c);
-            if (close is null)
+            char? open = OpenerOf(c);
+            if (open is null)
                 break;
 
             // Balance is checked over the whole URL so far; a closer that matches an opener inside
             // the URL stays.
-            if (IsBalanced(text, start, end, close.Value, c))
+            if (IsBalanced(text, start, end, open.Value, c))
                 break;
 
             end--;
@@ -133,7 +133,7 @@ public static class TextOperand
     }
 
     /// <summary>The opening bracket a closing paren/bracket/brace/angle matches, or null for any other char.</summary>
-    private static char? ClosingOf(char c) => c switch
+    private static char? OpenerOf(char c) => c switch
     {
         ')' => '(',
         ']' => '[',

@@ -14,7 +14,7 @@ namespace Velnoro.Core.Session;
 /// </summary>
 public sealed class SessionStore
 {
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly string _manifestPath;
     private readonly string _buffersDir;
@@ -43,7 +43,7 @@ public sealed class SessionStore
         try
         {
             // A file holding just "null" parses fine but is no manifest either.
-            if (JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(_manifestPath), Json) is { } m)
+            if (JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(_manifestPath), JsonOptions) is { } m)
                 return m;
         }
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
@@ -71,7 +71,7 @@ public sealed class SessionStore
         SafeFile.WriteAllBytes(BufferPath(id), Encoding.UTF8.GetBytes(text));
 
     public void SaveManifest(SessionManifest manifest) =>
-        SafeFile.WriteAllBytes(_manifestPath, JsonSerializer.SerializeToUtf8Bytes(manifest, Json));
+        SafeFile.WriteAllBytes(_manifestPath, JsonSerializer.SerializeToUtf8Bytes(manifest, JsonOptions));
 
     /// <summary>The buffer file's creation and last write times (UTC), or null when there is none.</summary>
     public (DateTime Created, DateTime Modified)? BufferTimes(Guid id)
