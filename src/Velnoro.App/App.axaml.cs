@@ -52,9 +52,9 @@ public class App : Application
             Settings.Apply();
 
             var sessionService = new SessionService(new SessionStore(AppPaths.SessionDir));
-            var args = StartupOptions.ResolveFiles(desktop.Args ?? []);
+            var files = StartupOptions.ResolveFiles(desktop.Args ?? []);
 
-            var vm = new MainWindowViewModel(Settings, sessionService, args);
+            var vm = new MainWindowViewModel(Settings, sessionService, files);
             var window = new MainWindow { DataContext = vm };
             // Dialogs opened from the view model need this owner window.
             DialogHost.Window = window;

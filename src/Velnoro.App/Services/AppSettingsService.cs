@@ -74,9 +74,8 @@ public sealed class AppSettingsService
         try
         {
             // An explicit override is never second-guessed.
-            string? existing = Environment.GetEnvironmentVariable("AVALONIA_GLOBAL_SCALE_FACTOR");
             // A variable that is set but empty counts as unset and is overwritten below.
-            if (existing is { Length: > 0 }) return;
+            if (Environment.GetEnvironmentVariable("AVALONIA_GLOBAL_SCALE_FACTOR") is { Length: > 0 }) return;
 
             if (!OperatingSystem.IsLinux()) return;
 
@@ -101,8 +100,7 @@ public sealed class AppSettingsService
         // still tried.
         if (Environment.GetEnvironmentVariable("HYPRLAND_INSTANCE_SIGNATURE") is { Length: > 0 })
         {
-            var focused = HyprlandFocusedScale();
-            if (focused is { } scale) return scale;
+            if (HyprlandFocusedScale() is { } scale) return scale;
         }
         // GDK_SCALE outside 1–3 or not a number is ignored, so "0.5" or "2x" falls through to 1.0.
         if (double.TryParse(Environment.GetEnvironmentVariable("GDK_SCALE"),

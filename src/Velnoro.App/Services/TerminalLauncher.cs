@@ -21,10 +21,10 @@ internal static class TerminalLauncher
             return null;
         }
 
-        var fire = LaunchOverride;
-        if (fire is not null)
+        var hook = LaunchOverride;
+        if (hook is not null)
         {
-            return fire(command);
+            return hook(command);
         }
 
         var windows = OperatingSystem.IsWindows();

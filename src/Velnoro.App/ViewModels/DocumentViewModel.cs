@@ -235,8 +235,8 @@ public partial class DocumentViewModel : ViewModelBase
             var diskTime = File.GetLastWriteTimeUtc(FilePath);
             // Only a write time later than the recorded baseline counts. With no baseline, only a
             // file that reappears after going missing is flagged.
-            bool grew = DiskWriteTimeUtc is { } known && diskTime > known;
-            if ((grew || wasMissing) && !IsModifiedOnDisk)
+            bool newerOnDisk = DiskWriteTimeUtc is { } known && diskTime > known;
+            if ((newerOnDisk || wasMissing) && !IsModifiedOnDisk)
             {
                 IsModifiedOnDisk = true;
                 ExternalChangeAcknowledged = false;

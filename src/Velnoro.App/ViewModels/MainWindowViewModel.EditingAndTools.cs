@@ -67,8 +67,8 @@ public partial class MainWindowViewModel : ViewModelBase
             tdoc.Replace(second.Offset, second.Length, firstT);
             tdoc.Replace(first.Offset, first.Length, secondT);
         }
-        DocumentLine newPos = tdoc.GetLineByNumber(line.LineNumber + direction);
-        int target = newPos.Offset + Math.Min(column, newPos.Length);
+        DocumentLine targetLine = tdoc.GetLineByNumber(line.LineNumber + direction);
+        int target = targetLine.Offset + Math.Min(column, targetLine.Length);
         doc.CaretOffset = target;
         ActivePane?.RequestCaret(target);
     }

@@ -189,9 +189,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // with disk.
         doc.MarkDiskBaseline();
         doc.MarkContentSaved();
-        var detected = IndentationDetector.Detect(decoded ?? "");
         // Without a clear indentation pattern, the document's own defaults stay.
-        if (detected is { } d)
+        if (IndentationDetector.Detect(decoded ?? "") is { } d)
         {
             doc.IndentTabs = d.UseTabs;
             doc.IndentSizeOverride = d.Size;
@@ -537,9 +536,9 @@ public partial class MainWindowViewModel : ViewModelBase
         // Splitting a lone tab duplicates it (the same document, two cursors);
         // splitting a multi-tab pane moves the active tab to the new one.
         if (left.Documents.Count == 1 && left.Documents[0] == doc)
-            ShowInGroup(doc, pane); // duplicate: refocus the right-side copy
+            ShowInPane(doc, pane); // duplicate: refocus the right-side copy
         else
-            MoveIntoGroup(doc, pane);
+            MoveIntoPane(doc, pane);
     }
 
     public void ClosePane(PaneViewModel pane)
@@ -577,23 +576,23 @@ public partial class MainWindowViewModel : ViewModelBase
             ClosePane(pane);
     }
 
-    private void MoveIntoGroup(DocumentViewModel doc, PaneViewModel target)
+    private void MoveIntoPane(DocumentViewModel doc, PaneViewModel target)
     {
         // The active pane's tab is preferred when the document is in several panes.
         var from = ActivePane?.Documents.Contains(doc) == true ? ActivePane : OwnerOf(doc);
         if (from is not null && from != target)
             RemoveTab(from, doc);
-        ShowInGroup(doc, target);
+        ShowInPane(doc, target);
     }
 
     /// <summary>
     /// Ensure <paramref name="target"/> has a tab for <paramref name="doc"/>,
     /// focus it there, and make the pane active. Unlike
-    /// <see cref="MoveIntoGroup"/> this never removes a tab — it's how a
+    /// <see cref="MoveIntoPane"/> this never removes a tab — it's how a
     /// duplicate reaches the other pane and how an already-open one is
     /// refocused.
     /// </summary>
-    private void ShowInGroup(DocumentViewModel doc, PaneViewModel target)
+    private void ShowInPane(DocumentViewModel doc, PaneViewModel target)
     {
         if (!target.Documents.Contains(doc))
             target.Documents.Add(doc);
@@ -605,7 +604,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>The pane after <paramref name="current"/>;
-    /// opens one to the right when there is no second group yet.</summary>
+    /// opens one to the right when there is no second pane yet.</summary>
     private PaneViewModel NextOrNewPane(PaneViewModel current)
     {
         // From the last pane this wraps to the first.
@@ -632,7 +631,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var target = NextOrNewPane(source);
         if (source.Documents.Contains(doc))
             RemoveTab(source, doc);
-        ShowInGroup(doc, target);
+        ShowInPane(doc, target);
     }
 
     [RelayCommand]
@@ -643,7 +642,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     public void DuplicateTabToOtherPane(PaneViewModel source, DocumentViewModel doc) =>
-        ShowInGroup(doc, NextOrNewPane(source));
+        ShowInPane(doc, NextOrNewPane(source));
 
     /// <summary>
     /// Goes through CloseTabAsync, so documents also shown in other panes only lose this tab.
@@ -662,7 +661,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         var doc = Documents.FirstOrDefault(d => d.Id == docId);
         if (doc is not null)
-            MoveIntoGroup(doc, target);
+            MoveIntoPane(doc, target);
     }
 
     public void DropOnStrip(PaneViewModel target, Guid docId, DocumentViewModel? before)
@@ -680,7 +679,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // moves.
             if (current < 0 || before == doc)
             {
-                ShowInGroup(doc, target);
+                ShowInPane(doc, target);
                 return;
             }
             // ObservableCollection.Move takes the index the item ends up at after its own removal.
@@ -710,7 +709,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 target.Documents.Insert(at, doc);
             }
         }
-        ShowInGroup(doc, target);
+        ShowInPane(doc, target);
     }
 
     public void OpenInNewPaneAfter(PaneViewModel after, Guid docId)
@@ -723,7 +722,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var pane = new PaneViewModel(this);
         HookPane(pane);
         Panes.Insert(Panes.IndexOf(after) + 1, pane);
-        MoveIntoGroup(doc, pane);
+        MoveIntoPane(doc, pane);
     }
 
     /// <summary>Reorder: place a document just before another. Null target = move to end.</summary>

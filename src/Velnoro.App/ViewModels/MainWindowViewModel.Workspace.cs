@@ -447,10 +447,10 @@ public partial class MainWindowViewModel : ViewModelBase
         // The diff goes to the pane holding the compared document, else the active pane, else the
         // first pane.
         var owner = OwnerOf(beside) ?? ActivePane ?? Panes.FirstOrDefault();
-        var all = Documents.IndexOf(beside);
+        var listIndex = Documents.IndexOf(beside);
         // In the full list the diff goes right after the compared document, or at the end if that
         // document isn't listed.
-        if (all >= 0) Documents.Insert(all + 1, diff); else Documents.Add(diff);
+        if (listIndex >= 0) Documents.Insert(listIndex + 1, diff); else Documents.Add(diff);
         if (owner != null)
         {
             int i = owner.Documents.IndexOf(beside);
@@ -596,11 +596,10 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         get
         {
-            var ver = AppInfo.Version;
             var d = ActiveDocument;
             var head = d == null ? "" : d.DisplayName + (d.IsDirty ? " •" : "") + " - ";
             var profile = AppPaths.ProfileName is { } p ? $" [{p}]" : "";
-            return head + $"Velnoro Notes v{ver}" + profile;
+            return head + $"Velnoro Notes v{AppInfo.Version}" + profile;
         }
     }
 

@@ -58,18 +58,18 @@ public partial class PaneViewModel : ViewModelBase
         // The first pass lists documents by last activation, newest first; the set drops repeats
         // and skips entries no longer in Documents. The second pass appends never-activated tabs
         // in display order. Example: Documents [A, B, C] and history [A, C] give [C, A, B].
-        var order = new HashSet<DocumentViewModel>();
+        var seen = new HashSet<DocumentViewModel>();
         var list = new List<DocumentViewModel>();
         for (var i = _history.Count - 1; i >= 0; i--)
         {
-            if (Documents.Contains(_history[i]) && order.Add(_history[i]))
+            if (Documents.Contains(_history[i]) && seen.Add(_history[i]))
             {
                 list.Add(_history[i]);
             }
         }
         foreach (var doc in Documents)
         {
-            if (order.Add(doc))
+            if (seen.Add(doc))
             {
                 list.Add(doc);
             }
