@@ -56,7 +56,7 @@ public partial class ConfirmCloseDialog : UserControl, IInAppDialog
     private void DiscardClicked(object? sender, RoutedEventArgs e) => _result.TrySetResult(CloseChoice.Discard);
     private void CancelClicked(object? sender, RoutedEventArgs e)  => Cancel();
 
-    private void AttachedToTree(object? a, global::Avalonia.VisualTreeAttachmentEventArgs b)
+    private void AttachedToTree(object? sender, global::Avalonia.VisualTreeAttachmentEventArgs e)
     {
         // Focus is posted to the dispatcher so it runs after attachment finishes. Cancel gets
         // focus and is also the default button, so Enter or a stray key never saves or discards.
@@ -68,7 +68,7 @@ public partial class ConfirmCloseDialog : UserControl, IInAppDialog
 
     private void FocusCancelButton() => CancelButton.Focus(Avalonia.Input.NavigationMethod.Tab, Avalonia.Input.KeyModifiers.None);
 
-    private void DialogKeyDown(object? a, global::Avalonia.Input.KeyEventArgs e)
+    private void DialogKeyDown(object? sender, global::Avalonia.Input.KeyEventArgs e)
     {
         if (e.Key == global::Avalonia.Input.Key.Escape)
         {

@@ -27,16 +27,16 @@ public static class ContextProbe
             // the probe logs a line and stops.
             await Task.Delay(2000);
             var editor = window.GetVisualDescendants().OfType<TextEditor>().FirstOrDefault();
-            if (editor == null) { Line("no editor"); return; }
+            if (editor == null) { Log("no editor"); return; }
             var platformImpl = window.PlatformImpl;
             // The raw-input delegate is read by reflection from the platform implementation. If it
             // is absent or not a delegate, the result is null.
             var input = platformImpl?.GetType().GetProperty("Input")?.GetValue(platformImpl) as Delegate;
-            if (input == null) { Line("no input"); return; }
+            if (input == null) { Log("no input"); return; }
             var mouse = Activator.CreateInstance(typeof(global::Avalonia.Input.MouseDevice), new object?[1])!;
             // Each event takes the next timestamp (1, 2, 3), so the timestamps always rise.
             ulong ts = 1;
-            void Gesture(RawPointerEventType t, Point p, RawInputModifiers m)
+            void Raw(RawPointerEventType t, Point p, RawInputModifiers m)
             {
                 input.DynamicInvoke(Activator.CreateInstance(typeof(RawPointerEventArgs),
                     new object[] { mouse, ts++, window, t, p, m })!);
@@ -51,24 +51,24 @@ public static class ContextProbe
                 // (30, 8) is in text-view coordinates and is converted to window coordinates for
                 // the raw events. If the conversion fails, the point is (0, 0).
                 var p = tv.TranslatePoint(new Point(30, 8), window).GetValueOrDefault();
-                Gesture(RawPointerEventType.Move, p, 0);
+                Raw(RawPointerEventType.Move, p, 0);
                 await Task.Delay(40);
                 // The press carries RightMouseButton because the button is held. The release
                 // carries none.
-                Gesture(RawPointerEventType.RightButtonDown, p,
+                Raw(RawPointerEventType.RightButtonDown, p,
                     RawInputModifiers.RightMouseButton);
-                Gesture(RawPointerEventType.RightButtonUp, p, 0);
-                Line($"right-clicked at {p}");
+                Raw(RawPointerEventType.RightButtonUp, p, 0);
+                Log($"right-clicked at {p}");
             }
             // Awaited, so a failure inside the step reaches the catch below.
             await Dispatcher.UIThread.InvokeAsync(Fire);
         }
-        catch (Exception ex) { Line("EX " + ex); }
+        catch (Exception ex) { Log("EX " + ex); }
     }
 
     /// <summary>
     /// Appends, so lines from earlier runs stay in the log.
     /// </summary>
-    internal static void Line(string s) =>
+    internal static void Log(string s) =>
         File.AppendAllText("/tmp/dw-contextprobe.log", s + "\n");
 }

@@ -41,7 +41,7 @@ public partial class CountDialog : UserControl, IInAppDialog
 
     private void CancelClicked(object? sender, RoutedEventArgs e) => Cancel();
 
-    private void AttachedToTree(object? a, global::Avalonia.VisualTreeAttachmentEventArgs b)
+    private void AttachedToTree(object? sender, global::Avalonia.VisualTreeAttachmentEventArgs e)
     {
         // Posted so it runs after attachment. Selecting all lets typing replace the default 10.
         Avalonia.Threading.Dispatcher.UIThread.Post(delegate
@@ -53,7 +53,7 @@ public partial class CountDialog : UserControl, IInAppDialog
 
     private void FocusInput() { Input.Focus(Avalonia.Input.NavigationMethod.Unspecified, Avalonia.Input.KeyModifiers.None); Input.SelectAll(); }
 
-    private void DialogKeyDown(object? a, global::Avalonia.Input.KeyEventArgs e)
+    private void DialogKeyDown(object? sender, global::Avalonia.Input.KeyEventArgs e)
     {
         if (e.Key == global::Avalonia.Input.Key.Escape)
         {

@@ -35,7 +35,7 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
         if (Diff is null)
             return base.MeasureOverride(availableSize);
 
-        var (typeface, font) = Font();
+        var (typeface, fontSize) = Font();
 
         // Column width: a digit at a time.
         int oldMax = 0, newMax = 0;
@@ -46,11 +46,11 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
             if (d.OldLine is { } o && o > oldMax) oldMax = o;
             if (d.NewLine is { } n && n > newMax) newMax = n;
         }
-        double digit = TextWidth("0", typeface, font);
+        double digit = TextWidth("0", typeface, fontSize);
         double leftPad = digit;
         double oldWidth = digit * Digits(oldMax);
         double newWidth = digit * Digits(newMax);
-        double marker = TextWidth("+", typeface, font);
+        double markerWidth = TextWidth("+", typeface, fontSize);
 
         // The layout runs left to right as pad, old column, pad, new column, pad, marker, pad. The
         // right edges are kept for right-aligned drawing. With a digit 8 wide and up to 3 digits
@@ -60,7 +60,7 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
         _markerLeft  = _newRight + leftPad;
 
         // Height 0 because the margin stretches to the editor's height; only its width matters.
-        return new Avalonia.Size(_markerLeft + marker + leftPad, 0);
+        return new Avalonia.Size(_markerLeft + markerWidth + leftPad, 0);
     }
 
     public override void Render(DrawingContext context)
@@ -71,7 +71,7 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
         if (tv is null || !tv.VisualLinesValid) return;
 
         var foreground = GetValue(Avalonia.Controls.TextBlock.ForegroundProperty) ?? Brushes.Gray;
-        var (typeface, font) = Font();
+        var (typeface, fontSize) = Font();
 
         if (Diff is null)
         {
@@ -80,7 +80,7 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
             foreach (var vl in tv.VisualLines)
             {
                 var ft = new FormattedText(vl.FirstDocumentLine.LineNumber.ToString(CultureInfo.CurrentCulture),
-                    CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, font, foreground);
+                    CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, foreground);
                 double y = vl.GetTextLineVisualYPosition(vl.TextLines[0], VisualYPosition.Baseline);
                 context.DrawText(ft, new Point(width - ft.Width, y - ft.Baseline - tv.VerticalOffset));
             }
@@ -102,9 +102,9 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
             double y = vl.GetTextLineVisualYPosition(vl.TextLines[0], VisualYPosition.Baseline) - tv.VerticalOffset;
 
             if (line.OldLine is { } o)
-                DrawRightAligned(context, o.ToString(CultureInfo.CurrentCulture), typeface, font, foreground, _oldRight, y);
+                DrawRightAligned(context, o.ToString(CultureInfo.CurrentCulture), typeface, fontSize, foreground, _oldRight, y);
             if (line.NewLine is { } n)
-                DrawRightAligned(context, n.ToString(CultureInfo.CurrentCulture), typeface, font, foreground, _newRight, y);
+                DrawRightAligned(context, n.ToString(CultureInfo.CurrentCulture), typeface, fontSize, foreground, _newRight, y);
 
             var (marker, brush) = line.Kind switch
             {
@@ -114,21 +114,21 @@ public sealed class DoomLineNumberMargin : LineNumberMargin
             };
             if (marker != null)
             {
-                var ft = new FormattedText(marker, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, font, brush);
+                var ft = new FormattedText(marker, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, brush);
                 context.DrawText(ft, new Point(_markerLeft, y - ft.Baseline));
             }
         }
     }
 
-    void DrawRightAligned(DrawingContext context, string text, Typeface typeface, double font,
+    void DrawRightAligned(DrawingContext context, string text, Typeface typeface, double fontSize,
                           IBrush foreground, double rightX, double y)
     {
         var ft = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                                   typeface, font, foreground);
+                                   typeface, fontSize, foreground);
         context.DrawText(ft, new Point(rightX - ft.Width, y - ft.Baseline));
     }
 
-    (Typeface typeface, double font) Font() => (
+    (Typeface typeface, double fontSize) Font() => (
         new Typeface(
             GetValue(Avalonia.Controls.Documents.TextElement.FontFamilyProperty),
             GetValue(Avalonia.Controls.Documents.TextElement.FontStyleProperty),

@@ -79,8 +79,8 @@ public partial class EditorPaneView
             return;
         var doc = Editor.Document;
         int start = 0, end = doc.TextLength;
-        var lines = Editor.SelectionLength > 0;
-        if (lines)
+        var selectionOnly = Editor.SelectionLength > 0;
+        if (selectionOnly)
         {
             var first = doc.GetLineByOffset(Editor.SelectionStart);
             var selectionEnd = Editor.SelectionStart + Editor.SelectionLength;
@@ -102,7 +102,7 @@ public partial class EditorPaneView
             tail++;
         using (doc.RunUpdate())
             doc.Replace(start + head, old.Length - head - tail, result.Substring(head, result.Length - head - tail));
-        if (lines)
+        if (selectionOnly)
             Editor.Select(start, result.Length);
     }
 

@@ -37,8 +37,8 @@ public static class EditorProbe
             });
             // VELNORO_PROBE_FONT overrides the font size only when it parses as a double in the
             // current culture; otherwise the setting stays.
-            if (double.TryParse(Environment.GetEnvironmentVariable("VELNORO_PROBE_FONT"), out var pf))
-                App.Settings.Update(s => s.FontSize = pf);
+            if (double.TryParse(Environment.GetEnvironmentVariable("VELNORO_PROBE_FONT"), out var fontSize))
+                App.Settings.Update(s => s.FontSize = fontSize);
             // Lets the posted text and font change apply before anything is measured.
             await Task.Delay(600);
             Dispatcher.UIThread.Post(() =>
@@ -46,9 +46,9 @@ public static class EditorProbe
                 var tv = editor.TextArea.TextView;
                 // Visual lines must exist before GetVisualPosition and GetPosition can answer.
                 tv.EnsureVisualLines();
-                Log($"FontSize={editor.FontSize}  TextView.Margin={tv.Margin}  TextView.{Rect(tv, window)}");
+                Log($"FontSize={editor.FontSize}  TextView.Margin={tv.Margin}  TextView.{DescribeBounds(tv, window)}");
                 foreach (var lm in editor.TextArea.LeftMargins)
-                    Log($"leftMargin[{editor.TextArea.LeftMargins.IndexOf(lm)}] {lm.GetType().Name} {Rect(lm, window)}");
+                    Log($"leftMargin[{editor.TextArea.LeftMargins.IndexOf(lm)}] {lm.GetType().Name} {DescribeBounds(lm, window)}");
                 for (int c = 1; c <= 3; c++)
                 {
                     var p = tv.GetVisualPosition(new TextViewPosition(1, c), VisualYPosition.TextMiddle);
@@ -70,7 +70,7 @@ public static class EditorProbe
         // implementation or no such property.
         var input = (window.PlatformImpl?.GetType().GetProperty("Input")
             ?.GetValue(window.PlatformImpl)) as System.Delegate;
-        if (input == null) { LogRaw("no platform input"); return; }
+        if (input == null) { Log("no platform input"); return; }
         // Pointer WITH a MouseDevice, built with a null pointer argument.
         var device = Activator.CreateInstance(typeof(MouseDevice), new object?[] { null });
         // Increments per event so every event gets a distinct, rising timestamp.
@@ -90,14 +90,14 @@ public static class EditorProbe
             Fire(RawPointerEventType.LeftButtonUp, P(localX), default);
             // Gives the caret time to move before its column is read.
             await Task.Delay(60);
-            LogRaw($"{label}: click localX={localX} -> caret col={editor.TextArea.Caret.Column}");
+            Log($"{label}: click localX={localX} -> caret col={editor.TextArea.Caret.Column}");
         }
         await Click(74, "mid (col≈15 sanity)");
         await Click(1,  "first glyph");
         await Click(-8, "left-of-glyph (eye line-start)");
     }
 
-    static string Rect(Visual v, Visual root)
+    static string DescribeBounds(Visual v, Visual root)
     {
         if (v == null) return "null";
         var origin = v.TranslatePoint(new Point(0, 0), root).GetValueOrDefault();
@@ -107,5 +107,4 @@ public static class EditorProbe
     /// Appends, so the log grows across runs.
     /// </summary>
     internal static void Log(string s) => File.AppendAllText("/tmp/dw-editorprobe.log", s + "\n");
-    internal static void LogRaw(string s) => File.AppendAllText("/tmp/dw-editorprobe.log", s + "\n");
 }

@@ -18,8 +18,7 @@ public static class MarkdownProbe
 		// Waits two seconds so the window has built its visual tree and data context before
 		// probing.
 		await Task.Delay(2000);
-		object? dc = window.DataContext;
-		Velnoro.App.ViewModels.MainWindowViewModel? vm = dc as Velnoro.App.ViewModels.MainWindowViewModel;
+		Velnoro.App.ViewModels.MainWindowViewModel? vm = window.DataContext as Velnoro.App.ViewModels.MainWindowViewModel;
 		if (vm == null) { Log("no vm"); return; }
 		// May be null; the document text is then skipped but the syntax is still set and logged.
 		AvaloniaEdit.TextEditor? editor = window.GetVisualDescendants().OfType<AvaloniaEdit.TextEditor>().FirstOrDefault();

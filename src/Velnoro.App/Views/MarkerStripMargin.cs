@@ -28,11 +28,11 @@ public sealed class MarkerStripMargin : AbstractMargin
 		// Drawing with invalid visual lines would use stale positions, so nothing is drawn until
 		// layout catches up.
 		if (tv == null || !tv.VisualLinesValid) return;
-		System.Collections.Generic.IReadOnlyList<int>? l = BookmarkLines?.Invoke();
-		if (l == null || l.Count == 0) return;
+		System.Collections.Generic.IReadOnlyList<int>? bookmarks = BookmarkLines?.Invoke();
+		if (bookmarks == null || bookmarks.Count == 0) return;
 
 		// A set makes the per-line lookup constant time however many bookmarks there are.
-		var want = new System.Collections.Generic.HashSet<int>(l);
+		var bookmarked = new System.Collections.Generic.HashSet<int>(bookmarks);
 		// Tick width is the larger of 2 and 16% of line height, plus 3, capped at the strip width;
 		// a 20 px line gives 3.2 + 3 = 6.2 px.
 		double w = Math.Min(Math.Max(2, tv.DefaultLineHeight * 0.16) + 3, Bounds.Width);
@@ -40,7 +40,7 @@ public sealed class MarkerStripMargin : AbstractMargin
 		// Only the first document line of each visual line is tested, so a wrapped line gets one
 		// tick spanning its full height.
 		foreach (global::AvaloniaEdit.Rendering.VisualLine vl in tv.VisualLines)
-			if (want.Contains(vl.FirstDocumentLine.LineNumber))
+			if (bookmarked.Contains(vl.FirstDocumentLine.LineNumber))
 				context.DrawRectangle(Brush, null,
 					new Avalonia.RoundedRect(new Rect(x, vl.VisualTop - tv.VerticalOffset, w, vl.Height), 1));
 	}

@@ -26,8 +26,7 @@ public static class MegalineProbe
 	{
 		try
 		{
-			object? dc = window.DataContext;
-			Velnoro.App.ViewModels.MainWindowViewModel? vm = dc as Velnoro.App.ViewModels.MainWindowViewModel;
+			Velnoro.App.ViewModels.MainWindowViewModel? vm = window.DataContext as Velnoro.App.ViewModels.MainWindowViewModel;
 			if (vm == null) { Log("no vm"); return; }
 			await Task.Delay(600);
 			TextEditor? editor = window.GetVisualDescendants().OfType<TextEditor>().FirstOrDefault();
@@ -45,21 +44,21 @@ public static class MegalineProbe
 			{
 				vm.SetSyntaxCommand.Execute(lang);
 				await Task.Delay(150);
-				foreach (int glLen in new[] { 4000, 16000, 48148 })
+				foreach (int length in new[] { 4000, 16000, 48148 })
 				{
 					// The string stays on one line, so its length is the length of the long line
 					// being measured.
-					doc.Document.Text = "{\n  \"a\": 1,\n  \"data\": \"" + new string('A', glLen) + "\",\n  \"b\": 2\n}";
+					doc.Document.Text = "{\n  \"a\": 1,\n  \"data\": \"" + new string('A', length) + "\",\n  \"b\": 2\n}";
 					await Task.Delay(150);
 					foreach (bool wrap in new[] { true, false })
 					{
 						editor.WordWrap = wrap;
 						await Task.Delay(60);
-						GlRedraw(ref editor);
+						TimeRedraw(ref editor);
 						// The first redraw above is a warm-up; the smaller of the next two is
 						// logged to cut noise.
-						double gl0 = Math.Min(GlRedraw(ref editor), GlRedraw(ref editor));
-						Log($"{glLen}\t{(wrap ? "on" : "off")}\t{lang}\t{gl0:F1}");
+						double ms = Math.Min(TimeRedraw(ref editor), TimeRedraw(ref editor));
+						Log($"{length}\t{(wrap ? "on" : "off")}\t{lang}\t{ms:F1}");
 					}
 				}
 			}
@@ -75,20 +74,19 @@ public static class MegalineProbe
 				{
 					editor.WordWrap = wrap;
 					await Task.Delay(60);
-					GlRedraw(ref editor);
-					double ms = Math.Min(GlRedraw(ref editor), GlRedraw(ref editor));
+					TimeRedraw(ref editor);
+					double ms = Math.Min(TimeRedraw(ref editor), TimeRedraw(ref editor));
 					Log($"{len}\t{(wrap ? "on" : "off")}\tauto\t{ms:F1}");
 				}
 			}
 
 			// One wheel notch through the platform input delegate,
 			// measured in pixels of vertical offset.
-			IWindowImpl? glPI = window.PlatformImpl;
+			IWindowImpl? platformImpl = window.PlatformImpl;
 			// The platform input delegate is read through reflection; when it is absent the wheel
 			// step is logged as unmeasured.
-			object? glInput = (glPI as object)?.GetType().GetProperty("Input")?.GetValue(glPI);
-			var glReceiver = glInput as Delegate;
-			if (glReceiver != null)
+			var input = platformImpl?.GetType().GetProperty("Input")?.GetValue(platformImpl) as Delegate;
+			if (input != null)
 			{
 				editor.WordWrap = false;
 				// Four thousand short lines give enough height for one notch to scroll without
@@ -97,13 +95,13 @@ public static class MegalineProbe
 				await Task.Delay(200);
 				Dispatcher.UIThread.RunJobs(DispatcherPriority.Render);
 				double before = editor.VerticalOffset;
-				object glDevice = Activator.CreateInstance(typeof(MouseDevice), new object?[] { null })!;
-				Point glPos = editor.TranslatePoint(new Point(editor.Bounds.Width / 2, editor.Bounds.Height / 2), window) ?? default;
-				object glEvent = Activator.CreateInstance(
+				object mouse = Activator.CreateInstance(typeof(MouseDevice), new object?[] { null })!;
+				Point center = editor.TranslatePoint(new Point(editor.Bounds.Width / 2, editor.Bounds.Height / 2), window) ?? default;
+				object wheel = Activator.CreateInstance(
 					typeof(RawMouseWheelEventArgs),
-					glDevice, 1UL, (IInputRoot)window, glPos, new Vector(0, -1), RawInputModifiers.None
+					mouse, 1UL, window, center, new Vector(0, -1), RawInputModifiers.None
 				)!;
-				glReceiver.DynamicInvoke(glEvent);
+				input.DynamicInvoke(wheel);
 				await Task.Delay(150);
 				// Flushing render jobs makes the new offset visible before it is read.
 				Dispatcher.UIThread.RunJobs(DispatcherPriority.Render);
@@ -136,7 +134,7 @@ public static class MegalineProbe
 	/// Times only the render-priority jobs run after the view and measure are invalidated, not the
 	/// work that follows.
 	/// </summary>
-	private static double GlRedraw(ref TextEditor editor)
+	private static double TimeRedraw(ref TextEditor editor)
 	{
 		editor.TextArea.TextView.Redraw();
 		editor.InvalidateMeasure();

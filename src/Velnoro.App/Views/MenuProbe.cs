@@ -32,10 +32,10 @@ public static class MenuProbe
             await Task.Delay(600);
 
             var menu = window.GetVisualDescendants().OfType<Avalonia.Controls.Menu>().FirstOrDefault();
-            var pictureItems = menu?.Items.OfType<MenuItem>().ToList();
+            var topItems = menu?.Items.OfType<MenuItem>().ToList();
             int idx = int.TryParse(Environment.GetEnvironmentVariable("VELNORO_MENU_INDEX"), out int i) ? i : 0;
             // An out-of-range index is clamped to the first or last top-level item.
-            var top = pictureItems is { Count: > 0 } ? pictureItems[Math.Clamp(idx, 0, pictureItems.Count - 1)] : null;
+            var top = topItems is { Count: > 0 } ? topItems[Math.Clamp(idx, 0, topItems.Count - 1)] : null;
             if (menu is null || top is null)
             {
                 Log("no menu/top item");

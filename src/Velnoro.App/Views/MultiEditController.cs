@@ -41,7 +41,7 @@ public sealed class MultiEditController : IBackgroundRenderer
 
     /// An occurrence: the start and end anchors carry each location's own
     /// history. Both anchors survive full deletion and move with surviving
-    /// neighbours (see: b8991e56-6cba-4aac-86d1-5b0b1f64dd32).
+    /// neighbours.
     private sealed record Segment(TextAnchor Start, TextAnchor End);
 
     private readonly TextEditor _editor;
@@ -59,7 +59,6 @@ public sealed class MultiEditController : IBackgroundRenderer
         var doc = _editor.Document;
         if (doc == null) return AddResult.NoDocument;
         string needle;
-        int searchFrom;
         if (_segments.Count == 0)
         {
             var (at, len) = _editor.SelectionLength > 0
@@ -77,8 +76,7 @@ public sealed class MultiEditController : IBackgroundRenderer
         // Typing can empty the segments. An empty needle would match everywhere, so the group is
         // dropped instead.
         if (needle.Length == 0) { Clear(); return AddResult.NoWordAtCaret; }
-        searchFrom = _segments[^1].End.Offset;
-        var next = FindNext(doc.Text, needle, searchFrom);
+        var next = FindNext(doc.Text, needle, _segments[^1].End.Offset);
         // A hit on an already marked start means the search has wrapped round onto the group, so
         // nothing new is added.
         if (next < 0 || _segments.Any(s => s.Start.Offset == next))
@@ -88,14 +86,13 @@ public sealed class MultiEditController : IBackgroundRenderer
         // The gap that closes while typing: the moment the document
         // stops offering the group (coverage), the circle marks itself
         // complete. The next ⌘D then does nothing — it never rolls
-        // back. See: 58cf4616-bd49-4de7-bc5b-cb4978a991cf
+        // back.
         if (NoneLeftAfter(doc, needle)) return MarkComplete();
         return AddResult.Extended;
     }
 
     /// True when searching on from the last segment offers nothing new:
-    /// no further hit at all, or the wrap-around lands on a marked start
-    /// (see: 258034c3-7d90-482e-a8b3-39b348c2ca98).
+    /// no further hit at all, or the wrap-around lands on a marked start.
     private bool NoneLeftAfter(TextDocument doc, string text)
     {
         // An empty needle never counts as covered, because IndexOf would match it at every offset.
@@ -129,8 +126,7 @@ public sealed class MultiEditController : IBackgroundRenderer
     /// Everything inside one edit is one undo unit: open a resp. close
     /// the group around a batch of edits (covers the intercepted
     /// editing action's own deletions too, because they are emitted
-    /// synchronously while handling the key, before control returns)
-    /// (see: fb3ab6a2-abe2-44cf-b99d-d3f573770022).
+    /// synchronously while handling the key, before control returns).
     private bool _undoGroupOpen;
 
     private void OpenUndoGroup()
@@ -227,8 +223,7 @@ public sealed class MultiEditController : IBackgroundRenderer
     /// TextArea's own single-caret backspace never sees the key. A whole
     /// surrogate pair goes together on both sides (a half surrogate is
     /// invalid text); any other state (selection, arrows...) drops back
-    /// to single-caret editing untouched
-    /// (see: 4579bb55-dcc1-4359-b181-993fdf13d8e6).
+    /// to single-caret editing untouched.
     private void OnKeyDownTunnel(object? sender, KeyEventArgs e)
     {
         // Any key ends a pending group, so the next action starts a fresh undo unit. Keys arriving
@@ -238,8 +233,7 @@ public sealed class MultiEditController : IBackgroundRenderer
         if (e.Key == Key.Escape)
         {
             Clear();
-            // Escape only leaves multi-editing; it goes no further
-            // (see: 2294d7cc-943f-44d4-a0d8-5046e2166b7b).
+            // Escape only leaves multi-editing; it goes no further.
             e.Handled = true;
             return;
         }
@@ -346,8 +340,7 @@ public sealed class MultiEditController : IBackgroundRenderer
     }
 
     /// Only the primary's document selection is ours to show: it is
-    /// selected, the caret goes to its end and is brought into view
-    /// (see: f901c2b2-7b92-426f-87c9-2ef7730ff9b8).
+    /// selected, the caret goes to its end and is brought into view.
     private void SelectPrimary()
     {
         var primary = _segments[^1];
@@ -379,8 +372,7 @@ public sealed class MultiEditController : IBackgroundRenderer
         if (hit >= 0) return hit;
         // The search wraps round to the top, which NoneLeftAfter and the caller read as a hit on
         // the group's own start.
-        hit = text.IndexOf(needle, 0, StringComparison.Ordinal); // wraps round
-        return hit;
+        return text.IndexOf(needle, 0, StringComparison.Ordinal); // wraps round
     }
 
     // -- visualisation ---

@@ -10,8 +10,7 @@ namespace Velnoro.App.Views;
 public sealed class PageEdgeRules : Control
 {
     public IBrush? Brush { get; set; }
-    /// <summary>Top of the rules: the text surface's own top edge
-    /// (see: 4139b604-dddd-45fc-9cb9-b57e6787611a).</summary>
+    /// <summary>Top of the rules: the text surface's own top edge.</summary>
     public double StartY { get; set; }
     public override void Render(DrawingContext context)
     {

@@ -49,7 +49,7 @@ public sealed class PaneHost : UserControl
         _grid.ColumnDefinitions.Clear();
         if (_viewModel == null) return;
         // Distraction-free: only the focused pane's editor, the others
-        // disappear (see: c4dba58f-d539-4f3e-a659-be981889d889).
+        // disappear.
         var visible = App.DistractionFree
             ? _viewModel.Panes.Where(p => p.IsActive).DefaultIfEmpty(_viewModel.Panes.FirstOrDefault()).Take(1)
             : _viewModel.Panes;
@@ -57,8 +57,7 @@ public sealed class PaneHost : UserControl
         // Side by side, shares taken from the panes (1 each when
         // there is nothing: an even split); a same-row splitter
         // between the columns resizes them (recorded
-        // in the pane view model, so it survives a rebuild)
-        // (see: 114fc38a-a58b-4c8a-9e5e-ad6c3565f024).
+        // in the pane view model, so it survives a rebuild).
         var col = 0;
         foreach (var pane in visible)
         {
@@ -77,8 +76,7 @@ public sealed class PaneHost : UserControl
             // A share of zero or less falls back to 1, so three unset panes split evenly 1:1:1.
             var share = pane.WidthShare > 0 ? pane.WidthShare : 1;
             // A minimum width of a readable line, so nothing can squash a
-            // column into vertical text
-            // (see: f572a92a-20e3-4af2-bf06-5d161325a10c).
+            // column into vertical text.
             _grid.ColumnDefinitions.Add(new ColumnDefinition(share, GridUnitType.Star) { MinWidth = 220 });
             var view = new EditorPaneView { DataContext = pane };
             Avalonia.Controls.Grid.SetColumn(view, col);
@@ -107,7 +105,7 @@ public sealed class PaneHost : UserControl
 
 /// <summary>
 /// The rectangle's second caret, drawn in the caret layer over the text so
-/// opacity works and the real caret stays its normal height (see: 8f355324-e426-4c72-8c45-c8cf2290ccd9).
+/// opacity works and the real caret stays its normal height.
 /// The second caret is a visual: the selection, where the rectangle
 /// lives, is all the document ever knows about the column.
 /// </summary>
@@ -147,7 +145,7 @@ public sealed class RectangleCaretRenderer : IBackgroundRenderer
 /// <summary>
 /// The word-highlighting mode: every segment in Segments gets the
 /// occurrence highlight, a faint rounded fill drawn in the selection
-/// layer (see: 38c36401-879c-48dd-be95-4476fa86033b).
+/// layer.
 /// </summary>
 public sealed class OccurrenceHighlightRenderer : IBackgroundRenderer
 {

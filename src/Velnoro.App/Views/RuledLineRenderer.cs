@@ -11,7 +11,7 @@ namespace Velnoro.App.Views;
 /// wherever an area repaints (typing included), which erased an overlay
 /// below the lines each keystroke. A background renderer paints first, so
 /// the current-line tint and selection stay on top. Off (null brush): no
-/// line (see: bdefce9a-4329-4aa2-82f8-61f71bf423a7, 69efedb9-0faa-41d4-b10f-279e6742454b).
+/// line.
 /// </summary>
 public sealed class RuledLineRenderer : IBackgroundRenderer
 {
@@ -32,14 +32,13 @@ public sealed class RuledLineRenderer : IBackgroundRenderer
         var height = textView.Bounds.Height;
         // Light colour, whole-pixel rows, 1 px pen: the faint, neat
         // grid (a half-pixel row over a pixel edge blurs to grey across
-        // two rows) (see: 10e6f3a0-66b2-4c75-bfb4-d01270110718).
+        // two rows).
         var pen = new Pen(LineBrush, 1);
         // The first index is at least 1, so the first rule lies under row one, never at its top.
         // Example: height 20 and offset 45 give ceil(2.25) = 3, drawn at 60 - 45 = 15.
         var first = System.Math.Max((int)System.Math.Ceiling(vo / lineHeight), 1);
         // Each row is computed from its own index and floored to a whole
-        // pixel plus half, so no rounding error adds up from row to row
-        // (see: d8e85317-cb6d-4949-8594-f443f93bb8b7).
+        // pixel plus half, so no rounding error adds up from row to row.
         for (var i = first; ; i++)
         {
             var rel = i * lineHeight - vo;

@@ -15,8 +15,7 @@ namespace Velnoro.App.Views;
 /// - a template binding must resolve one by its x:Key); and no
 ///     TabControl-side binding is possible: TabControl resets SelectedItem
 ///     to null when its ItemsSource collection is reassigned (LoadAll) and
-///     forgets a SelectedItem that is not yet in the source (reopen)
-///     (see: c93f7e04-3e81-4add-bc20-2c9dc26985cb).
+///     forgets a SelectedItem that is not yet in the source (reopen).
 /// </summary>
 public sealed class SameObjectConverter : IMultiValueConverter
 {

@@ -42,7 +42,7 @@ public partial class SettingsDialog : UserControl, IInAppDialog
         });
 
     // Picks the right tab on open — the context menu's "Customize Toolbar…" item passes
-    // "toolbar" so the user lands on the builder without a second click (#63).
+    // "toolbar" so the user lands on the builder without a second click.
     public static async Task ShowAsync(AppSettingsService settings, string? section = null)
     {
         // Without a MainWindow host the dialog is never shown, and the returned task finishes at
@@ -52,7 +52,7 @@ public partial class SettingsDialog : UserControl, IInAppDialog
         dialog.RebuildRows();
         // If this changes the slider's value, ScaleChanged fires and writes the clamped value back
         // to settings, so a stored 200 is saved as 160 just by opening the dialog.
-        dialog.ScaleSlider.Value = Math.Clamp(settings.Current.ZoomPercent, 70, 160);
+        dialog.ScaleSlider.Value = Math.Clamp(settings.Current.ZoomPercent, dialog.ScaleSlider.Minimum, dialog.ScaleSlider.Maximum);
         dialog.UpdateScaleLabel();
         dialog.SetupFontPickers();
         dialog.PopulateDistractionFree();
@@ -82,7 +82,7 @@ public partial class SettingsDialog : UserControl, IInAppDialog
         FilesPane.IsVisible = tag == "files";
         ToolbarScrollHost.IsVisible = tag == "toolbar";
         // Reset is a Shortcuts-only concern — it's meaningless on any other
-        // tab (#63).
+        // tab.
         ResetButton.IsVisible = tag == "shortcuts";
         // A half-armed row must not survive leaving the Shortcuts tab.
         if (tag != "shortcuts") Disarm();
@@ -172,7 +172,7 @@ public partial class SettingsDialog : UserControl, IInAppDialog
         _settings.Update(s => s.DistractionFree.PageWidth = Math.Round(e.NewValue));
     }
 
-    // Editor tab (#75, #59) — populates without the checkbox's own handler recursing,
+    // Editor tab — populates without the checkbox's own handler recursing,
     // same guard approach as PopulateDistractionFree.
     private void PopulatePrefs()
     {
@@ -204,7 +204,7 @@ public partial class SettingsDialog : UserControl, IInAppDialog
         _settings.Update(s => s.NewFilesAtTop = NewFilesAtTopBox.IsChecked ?? false);
     }
 
-    // Files tab (#74) — fills the save folder box from settings.
+    // Files tab — fills the save folder box from settings.
     private void PopulateFiles()
     {
         if (_settings is null) return;
@@ -337,8 +337,7 @@ public partial class SettingsDialog : UserControl, IInAppDialog
         // reach other handlers.
         e.Handled = true;
         if (e.Key == Key.Escape) { Disarm(); return; } // Esc cancels the capture
-        var gesture = new KeyGesture(e.Key, e.KeyModifiers);
-        var combo = gesture.ToString();
+        var combo = new KeyGesture(e.Key, e.KeyModifiers).ToString();
         // The row's own id is excluded, so pressing its current keys is accepted rather than
         // reported as a conflict. Both sides are compared as KeyGesture.ToString text, so they
         // must share that format.

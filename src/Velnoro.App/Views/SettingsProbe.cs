@@ -50,15 +50,15 @@ public static class SettingsProbe
                 if (idx == 1) dialog.FindControl<FontPickerBox>("DfFontPicker")?.OpenPopup();
                 if (idx == 5)
                 {
-                    var post = System.Environment.GetEnvironmentVariable("VELNORO_TOOLBAR_PROBE");
-                    if (post == "unlock" || post == "fill")
+                    var toolbarMode = System.Environment.GetEnvironmentVariable("VELNORO_TOOLBAR_PROBE");
+                    if (toolbarMode == "unlock" || toolbarMode == "fill")
                     {
                         // Raising Click on the lock button runs the same path as a real click;
                         // "fill" needs the pane unlocked before items can be added.
                         dialog.ToolbarPane.LockButton.RaiseEvent(
                             new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
                     }
-                    if (post == "fill")
+                    if (toolbarMode == "fill")
                     {
                         var pane = dialog.ToolbarPane;
                         // Up to 12 catalog ids not already in the defaults; if an id has no
@@ -66,7 +66,7 @@ public static class SettingsProbe
                         var available = Velnoro.App.Services.ToolbarCatalog.All
                             .Select(c => c.Id)
                             .Where(id =>
-                                Velnoro.App.Services.ToolbarCatalog.Defaults.All(d => d.Item1 != id))
+                                Velnoro.App.Services.ToolbarCatalog.Defaults.All(d => d.Id != id))
                             .Take(12)
                             .ToList();
                         var list = pane.AllList;
@@ -89,8 +89,8 @@ public static class SettingsProbe
                     for (int step = 0; step < 25 && cur != null; step++)
                     {
                         cur = Avalonia.Input.KeyboardNavigationHandler.GetNext(cur, Avalonia.Input.NavigationDirection.Next);
-                        var lbl = cur as Control;
-                        Log($"tab{step}: {cur?.GetType().Name} name={lbl?.Name} content={(cur as Button)?.Content}");
+                        var control = cur as Control;
+                        Log($"tab{step}: {cur?.GetType().Name} name={control?.Name} content={(cur as Button)?.Content}");
                         if (cur == nav) { Log("wrapped to nav"); break; }
                     }
                 }

@@ -29,10 +29,9 @@ public static class ToolbarDndProbe
             var impl = window.PlatformImpl;
             // PlatformImpl exposes Input only at runtime, so it is looked up by reflection, first
             // on the concrete type and then on the ITopLevelImpl interface.
-            var inputValue = impl?.GetType().GetProperty("Input")?.GetValue(impl)
+            var input = (impl?.GetType().GetProperty("Input")?.GetValue(impl)
                 ?? impl?.GetType().GetInterfaces()
-                    .FirstOrDefault(i => i.Name == "ITopLevelImpl")?.GetProperty("Input")?.GetValue(impl);
-            var input = inputValue as Delegate;
+                    .FirstOrDefault(i => i.Name == "ITopLevelImpl")?.GetProperty("Input")?.GetValue(impl)) as Delegate;
             if (input is null) { Log("no platform input"); return; }
             // The MouseDevice constructor is invoked by reflection with a single null argument;
             // every injected event shares this one device so the drag is seen as one pointer.
@@ -56,8 +55,8 @@ public static class ToolbarDndProbe
                 dialog = window.GetVisualDescendants()
                     .OfType<SettingsDialog>().FirstOrDefault();
                 if (dialog is null) { Log("no dialog"); return; }
-                var navB = dialog.FindControl<ListBox>("NavList")!;
-                navB.SelectedItem = navB.Items.OfType<ListBoxItem>()
+                var nav = dialog.FindControl<ListBox>("NavList")!;
+                nav.SelectedItem = nav.Items.OfType<ListBoxItem>()
                     .First(i => (string?)i.Tag == "toolbar");
             });
             await Task.Delay(400);
@@ -75,9 +74,9 @@ public static class ToolbarDndProbe
             Point from = default, to = default;
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
-                var barL = builder.BarList;
-                from = Center(barL.ContainerFromIndex(5));
-                to = Center(barL.ContainerFromIndex(4));
+                var bar = builder.BarList;
+                from = Center(bar.ContainerFromIndex(5));
+                to = Center(bar.ContainerFromIndex(4));
             });
             await Task.Delay(200);
             Log($"before: {Readable()}  from={from} to={to}");

@@ -32,7 +32,7 @@ public partial class ToolbarStrip : UserControl
         foreach (var (id, pinned) in items)
         {
             var host = pinned ? Pinned : Items;
-            if (id == "|")
+            if (id == ToolbarCatalog.SeparatorId)
             {
                 host.Children.Add(new Border { Classes = { "toolSep" } });
                 continue;
