@@ -22,11 +22,11 @@ using VelnoroApp = Velnoro.App.App;
 
 namespace Velnoro.Tests.App;
 
-/// <summary>One headless test per job, from the command line, start and quit through find in open files, each going through the program's own joins.</summary>
-public class JobsATests
+/// <summary>Headless tests of the command line, start-up and quit, files, the session, the rail, panes, editing and find, each going through the program's own joins.</summary>
+public class WorkspaceAndEditingTests
 {
     [Fact]
-    public void J1_CommandLineAnswersVersionAndHelpAndRefusesUnknownOptions()
+    public void CommandLineAnswersVersionAndHelpAndRefusesUnknownOptions()
     {
         var output = new StringWriter();
         Assert.Equal(0, StartupOptions.Intercept(["--version"], output, TextWriter.Null));
@@ -45,17 +45,17 @@ public class JobsATests
 
     // On the UI thread: the profile is process-wide, and the UI tests save settings through it.
     [AvaloniaFact]
-    public void J2_ASecondLaunchForwardsItsFilesAndAProfileGetsItsOwnSettingsAndSession()
+    public void ASecondLaunchForwardsItsFilesAndAProfileGetsItsOwnSettingsAndSession()
     {
         var defaultSession = AppPaths.SessionDir;
-        AppPaths.UseProfile("J2 Work");
+        AppPaths.UseProfile("Work 2");
         try
         {
-            Assert.Equal(Path.Combine(Path.GetDirectoryName(defaultSession)!, "profiles", "j2-work", "session"), AppPaths.SessionDir);
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(defaultSession)!, "profiles", "work-2", "session"), AppPaths.SessionDir);
             VelnoroApp.Settings.Save();
-            Assert.True(File.Exists(Path.Combine(AppHarness.Root, "config", "velnoro", "profiles", "j2-work", "settings.json")));
+            Assert.True(File.Exists(Path.Combine(AppHarness.Root, "config", "velnoro", "profiles", "work-2", "settings.json")));
             var vm = new MainWindowViewModel(VelnoroApp.Settings, new SessionService(new SessionStore(AppPaths.SessionDir)), []);
-            Assert.EndsWith(" [j2-work]", vm.WindowTitle);
+            Assert.EndsWith(" [work-2]", vm.WindowTitle);
 
             Assert.True(SingleInstance.TryAcquire());
             Assert.False(SingleInstance.TryAcquire());
@@ -74,7 +74,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J3_J36_TheAppStartsFromItsLifetimeWithSettingsSessionAndArgumentsAndItsShutdownFlushesTheSession()
+    public void TheAppStartsFromItsLifetimeWithSettingsSessionAndArgumentsAndItsShutdownFlushesTheSession()
     {
         if (Directory.Exists(AppPaths.SessionDir)) Directory.Delete(AppPaths.SessionDir, recursive: true);
         var store = new SessionStore(AppPaths.SessionDir);
@@ -129,7 +129,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public async Task J4_NewOpenSaveSaveAllAndReload()
+    public async Task NewOpenSaveSaveAllAndReload()
     {
         var (window, vm) = AppHarness.Open();
         vm.NewDocumentCommand.Execute(null);
@@ -163,7 +163,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public async Task J5_ClosingUnsavedTextAsksToSaveDiscardOrCancel()
+    public async Task ClosingUnsavedTextAsksToSaveDiscardOrCancel()
     {
         var (window, vm) = AppHarness.Open();
         var draft = vm.ActiveDocument!;
@@ -201,7 +201,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public async Task J6_TheSessionIsSavedAfterAPauseAndComesBackAfterARestart()
+    public async Task TheSessionIsSavedAfterAPauseAndComesBackAfterARestart()
     {
         var sessionDir = AppHarness.NewDir();
         var (window, vm) = AppHarness.Open(sessionDir);
@@ -234,7 +234,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J7_RecentFilesReopenDropAStaleEntryAndClear()
+    public void RecentFilesReopenDropAStaleEntryAndClear()
     {
         var (window, vm) = AppHarness.Open();
         var a = UiKit.NewFile("a.txt", "a");
@@ -259,7 +259,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J8_TheRailSortsAsATableAppliesTheSortReordersByDragAndPreviewsWithArrows()
+    public void TheRailSortsAsATableAppliesTheSortReordersByDragAndPreviewsWithArrows()
     {
         var (window, vm) = AppHarness.Open();
         foreach (var name in new[] { "b.txt", "a.txt", "c.txt" })
@@ -306,7 +306,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J9_PanesSplitMoveDuplicateAndClose()
+    public void PanesSplitMoveDuplicateAndClose()
     {
         var (window, vm) = AppHarness.Open();
         var first = vm.ActiveDocument!;
@@ -352,7 +352,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public async Task J10_UndoRedoAndTheClipboardCommandsWorkInTheActiveEditor()
+    public async Task UndoRedoAndTheClipboardCommandsWorkInTheActiveEditor()
     {
         var path = UiKit.NewFile("clip.txt", "hello world");
         var (window, vm) = AppHarness.Open(null, path);
@@ -384,7 +384,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J11_LineOperations()
+    public void LineOperations()
     {
         var (window, vm) = AppHarness.Open();
         var text = vm.ActiveDocument!.Document;
@@ -425,7 +425,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J12_SelectionTransformsChangeTheSelectionAndKeepItSelected()
+    public void SelectionTransformsChangeTheSelectionAndKeepItSelected()
     {
         var (window, vm) = AppHarness.Open();
         var editor = UiKit.Editor(window, vm);
@@ -449,7 +449,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public async Task J13_InsertValuesAtTheCaretAndManyWithACount()
+    public async Task InsertValuesAtTheCaretAndManyWithACount()
     {
         var (window, vm) = AppHarness.Open();
         var text = vm.ActiveDocument!.Document;
@@ -483,7 +483,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J14_IndentationIsDetectedSetAndConverted()
+    public void IndentationIsDetectedSetAndConverted()
     {
         var path = UiKit.NewFile("tabbed.c", "int f()\n{\n\tif (x)\n\t\ty();\n}\n");
         var (window, vm) = AppHarness.Open(null, path);
@@ -507,7 +507,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J15_SmartSelectionMultiEditAndHighlights()
+    public void SmartSelectionMultiEditAndHighlights()
     {
         var (window, vm) = AppHarness.Open();
         var editor = UiKit.Editor(window, vm);
@@ -557,7 +557,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J16_FoldAllFoldsAllButALoneRootAndUnfoldAllOpensEverything()
+    public void FoldAllFoldsAllButALoneRootAndUnfoldAllOpensEverything()
     {
         var path = UiKit.NewFile("fold.cs", "namespace N\n{\n    class A\n    {\n        void F()\n        {\n        }\n    }\n}\n");
         var (window, vm) = AppHarness.Open(null, path);
@@ -572,7 +572,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public async Task J17_FindAndReplaceOpenTheSearchPanelAndGoToLineMovesTheCaret()
+    public async Task FindAndReplaceOpenTheSearchPanelAndGoToLineMovesTheCaret()
     {
         var (window, vm) = AppHarness.Open();
         var editor = UiKit.Editor(window, vm);
@@ -600,7 +600,7 @@ public class JobsATests
     }
 
     [AvaloniaFact]
-    public void J18_FindInOpenFilesListsHitsOpensOneAndReplacesEverywhere()
+    public void FindInOpenFilesListsHitsOpensOneAndReplacesEverywhere()
     {
         var (window, vm) = AppHarness.Open();
         vm.ActiveDocument!.Document.Text = "a cat\nno dog";

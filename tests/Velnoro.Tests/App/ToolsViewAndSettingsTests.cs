@@ -15,13 +15,13 @@ using Velnoro.App.Views;
 using Velnoro.Core.Diffing;
 using Velnoro.Core.Formatting;
 using Velnoro.Core.Text;
-using VApp = Velnoro.App.App;
+using VelnoroApp = Velnoro.App.App;
 using static Velnoro.Tests.App.UiKit;
 
 namespace Velnoro.Tests.App;
 
-/// <summary>One headless test per job, from bookmarks through the desktop entry, each going through the program's own joins.</summary>
-public class JobsBTests
+/// <summary>Headless tests of bookmarks, encodings, formatting, compare, disk changes, preview, the curl builder, syntax, view, settings, the toolbar, About, the tab and text menus, probes and the desktop entry, each going through the program's own joins.</summary>
+public class ToolsViewAndSettingsTests
 {
     private static DocumentViewModel Doc(MainWindowViewModel vm, string path) => vm.Documents.Single(d => d.FilePath == path);
 
@@ -32,7 +32,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J19_BookmarksToggleJumpAcrossFilesPanelAndGutter()
+    public void BookmarksToggleJumpAcrossFilesPanelAndGutter()
     {
         string a = NewFile("a.txt", "a1\na2\na3"), b = NewFile("b.txt", "b1\nb2\nb3");
         var (window, vm) = AppHarness.Open(null, a, b);
@@ -83,7 +83,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J20_EncodingsDetectConvertRiskTipAndLineEndingsInOneUndo()
+    public async Task EncodingsDetectConvertRiskTipAndLineEndingsInOneUndo()
     {
         var path = NewFile("w.txt", [0x63, 0x61, 0x66, 0xE9, 0x0D, 0x0A, 0x78]);   // "café\r\nx" in 1252
         var (window, vm) = AppHarness.Open(null, path);
@@ -118,7 +118,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J21_FormatJsonAndXml()
+    public void FormatJsonAndXml()
     {
         var (window, vm) = AppHarness.Open();
         var doc = vm.ActiveDocument!;
@@ -138,10 +138,10 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J22_CompareWithSavedAndTwoDocumentsInATabOrWindow()
+    public void CompareWithSavedAndTwoDocumentsInATabOrWindow()
     {
         var path = NewFile("c.txt", "one\ntwo\nthree");
-        VApp.Settings.Apply();                             // as App does before the window: the theme's brushes
+        VelnoroApp.Settings.Apply();                             // as App does before the window: the theme's brushes
         var (window, vm) = AppHarness.Open(null, path);
         var view = PaneView(window, vm.ActivePane!);
         var doc = vm.ActiveDocument!;
@@ -174,10 +174,10 @@ public class JobsBTests
         Assert.True(vm.ActiveDocument.IsDiff);
 
         // Or in its own window, owned by the main window.
-        bool before = VApp.Settings.Current.OpenDiffInWindow;
+        bool before = VelnoroApp.Settings.Current.OpenDiffInWindow;
         try
         {
-            VApp.Settings.Update(s => s.OpenDiffInWindow = true);
+            VelnoroApp.Settings.Update(s => s.OpenDiffInWindow = true);
             Show(vm, doc);
             int count = vm.Documents.Count;
             vm.CompareWithSavedCommand.Execute(null);
@@ -190,13 +190,13 @@ public class JobsBTests
         }
         finally
         {
-            VApp.Settings.Update(s => s.OpenDiffInWindow = before);
+            VelnoroApp.Settings.Update(s => s.OpenDiffInWindow = before);
         }
         window.Close();
     }
 
     [AvaloniaFact]
-    public void J23_ChangedOnDiskAsksOnActivationAndReloads()
+    public void ChangedOnDiskAsksOnActivationAndReloads()
     {
         var path = NewFile("d.txt", "mine");
         var (window, vm) = AppHarness.Open(null, path);
@@ -224,7 +224,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J24_MarkdownPreviewAndOpenInBrowser()
+    public void MarkdownPreviewAndOpenInBrowser()
     {
         string md = NewFile("n.md", "# Title\n\nSome *soft* text\n"), txt = NewFile("p.txt", "plain");
         var (window, vm) = AppHarness.Open(null, md, txt);
@@ -263,7 +263,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J25_CurlBuilderInsertClipboardAndTerminal()
+    public async Task CurlBuilderInsertClipboardAndTerminal()
     {
         var (window, vm) = AppHarness.Open();
         var view = PaneView(window, vm.ActivePane!);
@@ -309,7 +309,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J26_SyntaxColouringByExtensionAndSetSyntax()
+    public void SyntaxColouringByExtensionAndSetSyntax()
     {
         var path = NewFile("s.cs", "class A { }");
         var (window, vm) = AppHarness.Open(null, path);
@@ -330,9 +330,9 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J27_ViewWrapGuardNumbersWhitespaceFontSizeThemeScaleFonts()
+    public void ViewWrapGuardNumbersWhitespaceFontSizeThemeScaleFonts()
     {
-        var s = VApp.Settings.Current;
+        var s = VelnoroApp.Settings.Current;
         var (wrap, numbers, spaces, size, theme, zoom, ui) =
             (s.WordWrap, s.ShowLineNumbers, s.ShowWhitespace, s.FontSize, s.Theme, s.ZoomPercent, s.UiFontFamily);
         var (window, vm) = AppHarness.Open();
@@ -366,34 +366,34 @@ public class JobsBTests
             AppHarness.Settle();
             Assert.Equal(Color.Parse("#FBF6EA"), ((ISolidColorBrush)editor.Background!).Color);   // light themes write on their panel shade
 
-            VApp.Settings.Update(x => { x.ZoomPercent = 150; x.UiFontFamily = "monospace"; });
+            VelnoroApp.Settings.Update(x => { x.ZoomPercent = 150; x.UiFontFamily = "monospace"; });
             var shell = window.GetVisualDescendants().OfType<LayoutTransformControl>().First();
             Assert.Equal(1.5, ((ScaleTransform)shell.LayoutTransform!).ScaleX);
             Assert.Equal("monospace", window.FontFamily.Name);
         }
         finally
         {
-            VApp.Settings.Update(x =>
+            VelnoroApp.Settings.Update(x =>
             {
                 (x.WordWrap, x.ShowLineNumbers, x.ShowWhitespace, x.FontSize, x.ZoomPercent, x.UiFontFamily) =
                     (wrap, numbers, spaces, size, zoom, ui);
             });
-            VApp.Settings.SetTheme(theme);
+            VelnoroApp.Settings.SetTheme(theme);
             window.Close();
         }
     }
 
     [AvaloniaFact]
-    public void J28_DistractionFreePageAndEscape()
+    public void DistractionFreePageAndEscape()
     {
-        VApp.Settings.Apply();                             // as App does before the window: the theme's brushes
+        VelnoroApp.Settings.Apply();                             // as App does before the window: the theme's brushes
         var (window, vm) = AppHarness.Open();
         var view = PaneView(window, vm.ActivePane!);
-        var df = VApp.Settings.Current.DistractionFree;
+        var df = VelnoroApp.Settings.Current.DistractionFree;
 
         vm.ToggleDistractionFreeCommand.Execute(null);
         AppHarness.Settle();
-        Assert.True(VApp.DistractionFree);
+        Assert.True(VelnoroApp.DistractionFree);
         Assert.Equal(WindowState.FullScreen, window.WindowState);
         Assert.False(vm.ChromeVisible);
         view = PaneView(window, vm.ActivePane!);
@@ -405,17 +405,17 @@ public class JobsBTests
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         AppHarness.Settle();
         Assert.False(vm.DistractionFree);
-        Assert.False(VApp.DistractionFree);
+        Assert.False(VelnoroApp.DistractionFree);
         Assert.Equal(WindowState.Normal, window.WindowState);
         Assert.True(double.IsPositiveInfinity(Editor(window, vm).MaxWidth));
         window.Close();
     }
 
     [AvaloniaFact]
-    public async Task J29_SettingsDialogRebindsShortcutsWithConflictAndResetAndSaveFolder()
+    public async Task SettingsDialogRebindsShortcutsWithConflictAndResetAndSaveFolder()
     {
         var (window, vm) = AppHarness.Open();
-        var saveDir = VApp.Settings.Current.DefaultSaveDirectory;
+        var saveDir = VelnoroApp.Settings.Current.DefaultSaveDirectory;
         var shown = vm.OpenSettingsCommand.ExecuteAsync(null);
         var dialog = Dialog<SettingsDialog>(window);
         void Section(string tag)
@@ -433,18 +433,18 @@ public class JobsBTests
                 window.KeyPress(key, modifiers, physical, null);
             }
             Capture("save", Key.Y, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.Y);
-            Assert.Equal("Ctrl+Shift+Y", VApp.Settings.Current.Shortcuts["save"]);
+            Assert.Equal("Ctrl+Shift+Y", VelnoroApp.Settings.Current.Shortcuts["save"]);
             // No window key binding fires behind an open dialog; they come back when it closes.
             Assert.Empty(window.KeyBindings);
             Click(dialog.ResetButton);
-            Assert.Empty(VApp.Settings.Current.Shortcuts);
+            Assert.Empty(VelnoroApp.Settings.Current.Shortcuts);
 
             var folder = AppHarness.NewDir();
             Section("files");
             dialog.SaveDirBox.Text = folder;
             dialog.SaveDirBox.Focus();
             window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-            Assert.Equal(folder, VApp.Settings.Current.DefaultSaveDirectory);
+            Assert.Equal(folder, VelnoroApp.Settings.Current.DefaultSaveDirectory);
             Assert.False(dialog.SaveDirMessage.IsVisible);
 
             // A taken combination is refused with its owner named, and does not run that command.
@@ -453,7 +453,7 @@ public class JobsBTests
             Capture("save", Key.N, RawInputModifiers.Control, PhysicalKey.N);
             Assert.Contains("\"New\"", dialog.Message.Text);
             Assert.Equal(documents, vm.Documents.Count);
-            Assert.False(VApp.Settings.Current.Shortcuts.ContainsKey("save"));
+            Assert.False(VelnoroApp.Settings.Current.Shortcuts.ContainsKey("save"));
 
             Click(dialog, "Close");
             await shown;
@@ -462,19 +462,19 @@ public class JobsBTests
         }
         finally
         {
-            VApp.Settings.Update(s => { s.Shortcuts.Clear(); s.DefaultSaveDirectory = saveDir; });
+            VelnoroApp.Settings.Update(s => { s.Shortcuts.Clear(); s.DefaultSaveDirectory = saveDir; });
             window.Close();
         }
     }
 
     [AvaloniaFact]
-    public void J30_ToolbarFromSettingsHideCustomizeAndToolAreaPlacement()
+    public void ToolbarFromSettingsHideCustomizeAndToolAreaPlacement()
     {
         var (window, vm) = AppHarness.Open();
         var bar = window.Toolbar;
         try
         {
-            VApp.Settings.Update(s => s.ToolbarItems =
+            VelnoroApp.Settings.Update(s => s.ToolbarItems =
             [
                 new() { Id = "Save", Pinned = true }, new() { Id = ToolbarCatalog.SeparatorId }, new() { Id = "FormatJson" },
             ]);
@@ -490,7 +490,7 @@ public class JobsBTests
             Click(builder.LockButton);
             builder.AllList.SelectedItem = builder.AllList.Items.OfType<ListBoxItem>().Single(i => (string?)i.Tag == "Find");
             builder.AddSelected();
-            Assert.Equal("Find", VApp.Settings.Current.ToolbarItems![^1].Id);
+            Assert.Equal("Find", VelnoroApp.Settings.Current.ToolbarItems![^1].Id);
             Assert.Contains(bar.Items.Children.OfType<Button>(), b => b.Command == vm.FindCommand);
             dialog.Cancel();
             AppHarness.Settle();
@@ -505,13 +505,13 @@ public class JobsBTests
         }
         finally
         {
-            VApp.Settings.Update(s => { s.ToolbarItems = null; s.ToolbarVisible = true; s.ToolAreaAtBottom = false; });
+            VelnoroApp.Settings.Update(s => { s.ToolbarItems = null; s.ToolbarVisible = true; s.ToolAreaAtBottom = false; });
             window.Close();
         }
     }
 
     [AvaloniaFact]
-    public async Task J31_AboutDialogAndThirdPartyNotices()
+    public async Task AboutDialogAndThirdPartyNotices()
     {
         var (window, vm) = AppHarness.Open();
         var shown = vm.ShowAboutCommand.ExecuteAsync(null);
@@ -528,7 +528,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J32_TabMenuCopiesAndOpensTheFolder()
+    public async Task TabMenuCopiesAndOpensTheFolder()
     {
         var path = NewFile("t.txt", "x");
         var dir = Path.GetDirectoryName(path)!;
@@ -582,7 +582,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J33_WebSearchAndOpenLinkFromTheTextMenu()
+    public void WebSearchAndOpenLinkFromTheTextMenu()
     {
         var (window, vm) = AppHarness.Open();
         var editor = Editor(window, vm);
@@ -616,7 +616,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public async Task J34_AProbeStartsFromItsVariableAndLogs()
+    public async Task AProbeStartsFromItsVariableAndLogs()
     {
         const string log = "/tmp/dw-dirtyprobe.log";
         long start = File.Exists(log) ? new FileInfo(log).Length : 0;
@@ -648,7 +648,7 @@ public class JobsBTests
     }
 
     [AvaloniaFact]
-    public void J35_DesktopEntryWrittenUnderTheDataFolder()
+    public void DesktopEntryWrittenUnderTheDataFolder()
     {
         var file = Path.Combine(AppHarness.Root, "data", "applications", "velnoro.desktop");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);

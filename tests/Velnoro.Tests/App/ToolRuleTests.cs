@@ -8,7 +8,7 @@ using static Velnoro.Tests.App.UiKit;
 namespace Velnoro.Tests.App;
 
 /// <summary>The rules, branches and error paths of encodings, formatting, compare, disk changes, the browser and bookmark jumps that core tests don't cover.</summary>
-public class RulesBTests
+public class ToolRuleTests
 {
     private static readonly Encoding Ansi = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
 

@@ -11,7 +11,7 @@ using Velnoro.Core.Session;
 namespace Velnoro.Tests.App;
 
 /// <summary>The rules, branches and error paths of start-up, files, the session, the rail, panes, editing and find.</summary>
-public class RulesATests
+public class WorkspaceAndEditingRuleTests
 {
     [Fact]
     public void StartupOptionsPickTheProfileAndTheFiles()
