@@ -5,7 +5,7 @@ using AvaloniaEdit.Rendering;
 namespace Velnoro.App.Views;
 
 /// <summary>
-/// Alignment ruling behind the text (design direction): a faint horizontal
+/// Alignment ruling behind the text: a faint horizontal
 /// line under every text row, full width. Drawn here, not in a Canvas over
 /// the TextArea, because AvaloniaEdit paints its own text backgrounds
 /// wherever an area repaints (typing included), which erased an overlay
